@@ -1,0 +1,9 @@
+namespace RENBETIX.Extensions.Authentication.Abstracts.Enums
+{
+    public enum JWTValidationResultEnum
+    {
+        Valid = 0,
+        Expired = 1,
+        Invalid = 2,
+    }
+}

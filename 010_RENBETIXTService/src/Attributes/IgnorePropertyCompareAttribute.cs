@@ -1,0 +1,11 @@
+namespace RENBETIX.TService.Attributes
+{
+    using System;
+
+    /// <summary>
+    /// IgnorePropertyCompareAttribute
+    /// </summary>
+    public class IgnorePropertyCompareAttribute : Attribute
+    {
+    }
+}

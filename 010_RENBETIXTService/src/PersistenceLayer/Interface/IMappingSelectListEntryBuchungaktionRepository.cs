@@ -1,0 +1,10 @@
+namespace RENBETIX.TService.PersistenceLayer.Interface
+{
+    public interface IMappingSelectListEntryBuchungaktionRepository
+    {
+        /// <summary>
+        /// Holt alle Mappings.
+        /// </summary>
+        MappingSelectListEntryBuchungaktionEntry[] GetAll();
+    }
+}

@@ -1,0 +1,10 @@
+namespace RENBETIX.TService.PersistenceLayer.Interface
+{
+    public interface IMappingSelectListsRepository
+    {
+        /// <summary>
+        /// Holt alle Mappings.
+        /// </summary>
+        MappingSelectListsEntry[] GetAll();
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using System.Data;
+using RENBETIX.TService.BusinessLayer.Service;
+
+// ReSharper disable once CheckNamespace
+namespace RENBETIX.TService.TerminalLayer.Models
+{
+    public class CTIKFSDeviceData : TSDeviceData
+    {
+        public CTIKFSDeviceData(TSLogger logger, TSEnvironment sysenv, int deviceId)
+        {
+#pragma warning disable CS0618
+            this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
+#pragma warning restore CS0618
+            sysEnv = sysenv ?? throw new ArgumentNullException(nameof(sysenv));
+            deviceID = deviceId;
+            deviceDataSet = new DataSet();
+
+            DeviceProtocol = TSTerminalProtocols.TCX;
+            UpdEffectMode = CTIKFSDevice.GetUpdateEffectMode();
+
+        }
+
+        public override DataSet BuildIDCards(string whereIDCardsClausel)
+        {
+            return null;
+        }
+    }
+}
