@@ -16,5 +16,10 @@ namespace RENBETIX.Extensions.Authentication.Abstracts.Enums
         User = 1,
 
         MAT = 2,
+
+        /// <summary>
+        /// Authentifizierung als Gerät
+        /// </summary>
+        Device = 3,
     }
 }

@@ -5,5 +5,6 @@ namespace RENBETIX.Extensions.Authentication.Abstracts.Enums
         Valid = 0,
         Expired = 1,
         Invalid = 2,
+        RefreshRequired = 3,
     }
 }

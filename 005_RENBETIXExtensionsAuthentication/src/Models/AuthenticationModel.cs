@@ -111,6 +111,11 @@ namespace RENBETIX.Extensions.Authentication.Abstracts.Models
         /// </summary>
         public String DeviceName { get; set; }
 
+        /// <summary>
+        /// Version des JWT-Formats
+        /// </summary>
+        public Int32 Version { get; set; }
+
         #endregion
     }
 }
