@@ -235,7 +235,7 @@ namespace RENBETIX.TService.ComponentDataHub.Services
                     throw new ArgumentNullException(nameof(authenticationClientService));
                 }
 
-                var responseAuthenticateMAT = authenticationClientService.AuthenticateMATV3(apikey: mat, mandantToken: mandantToken);
+                var responseAuthenticateMAT = authenticationClientService.AuthenticateMATV3(mandantAccessTokenSecret: mat, mandantToken: mandantToken);
                 if (responseAuthenticateMAT == null)
                 {
                     throw new MATUnauthorizedAccessException("MAT unauthorized. responseAuthenticateMAT null");
