@@ -267,7 +267,7 @@ namespace DataHub.Service
 			{
 				app.UseDeveloperExceptionPage();
 				app.UseOpenApi();
-				app.UseSwaggerUi3();
+				app.UseSwaggerUi();
 			}
 
 			// The order matters. Routing comes first so that CORS and authorization can see the

@@ -36,7 +36,8 @@ namespace DataHub.Service.BusinessLayer.Services
                 {
                     var _validationResult = _JwtValidateHandler.Validate(authenticationToken);
 
-                    if (_validationResult.ValidationResult != RENBETIX.Extensions.Authentication.Abstracts.Models.Enums.JWTTokenValidationResult.Success)
+                    // Valid, or RefreshRequired for a token that validated but expires soon: 005's names for "Success".
+                    if (_validationResult.ValidationResult != RENBETIX.Extensions.Authentication.Abstracts.Enums.JWTValidationResultEnum.Valid && _validationResult.ValidatedToken == null)
                     {
                         _logger.LogWarning("JWT invalid!");
                         return false;
@@ -54,7 +55,10 @@ namespace DataHub.Service.BusinessLayer.Services
             else if (!_authSecret.Equals(string.Empty))
             {
                 if (!_authSecret.Equals(authenticationToken))
-                    throw new InvalidOperationException("authenticationToken is invalid");
+                {
+                    _logger.LogWarning("authenticationToken is invalid");
+                    return false;
+                }
 
                 _logger.LogDebug($"authenticated by web.config");
             }
