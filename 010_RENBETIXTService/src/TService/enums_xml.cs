@@ -71,7 +71,34 @@ namespace TService
         SecurityKeyNotChanged = 41,
         Boot = 42,
         PermissionUpdate = 43,
-        LockKeyCodeUpdateFailed = 44
+        LockKeyCodeUpdateFailed = 44,
+        AccessAllow = 45,
+        AccessGranted = 46,
+        DeviceActive = 47,
+        DeviceInactive = 48,
+        DoorUnlockedReset = 49,
+        DoorUnlockedSet = 50,
+        ESignESign = 51,
+        EntranceAllow = 52,
+        EntrancesMax = 53,
+        EntrancesMin = 54,
+        EntrancesNull = 55,
+        EntrancesUnlimited = 56,
+        GlobalTimeActive = 57,
+        GlobalTimeInactive = 58,
+        InvalidPinOfficeMode = 59,
+        LampKeyDoor = 60,
+        LampOpenDoor = 61,
+        LampWaitDoor = 62,
+        ManualUnlock = 63,
+        PassbackAbort = 64,
+        PassbackReset = 65,
+        PassbackViolation = 66,
+        RelayActive = 67,
+        RelayAutomatically = 68,
+        TimeTransaction = 69,
+        WayRejected = 70,
+        WayRejectedSafe = 71,
     }
 
     [Flags]
@@ -92,7 +119,15 @@ namespace TService
         Other = 4096,
         BeginWithExtended = 8192,
         EndWithExtended = 16384,
-        None = 0xFFFF
+        None = 0xFFFF,
+        ComeAfterBreak = Come | BreakEnd,
+        GoIntoBreak = Go | BreakBegin,
+        ESign = 0x10000,
+        // booking without a time stamp of its own (bit 0x20000) of the kind named
+        ComeNoTimestamp = 0x20000 | Come,
+        GoNoTimestamp = 0x20000 | Go,
+        ComeOfficiallyNoTimestamp = 0x20000 | ComeOfficially,
+        GoOfficiallyNoTimestamp = 0x20000 | GoOfficially,
     }
 
     /// <summary>
@@ -297,7 +332,14 @@ namespace TService
         Pin = 8,
         General = 16,
         Virtual = 32,
-        WildCard = 64
+        WildCard = 64,
+        PinCode = Pin,
+        HasPin = Pin,
+        Group = General,
+        Guest = Virtual,
+        SapCard = WildCard,
+        PinAndCard = 128,
+        DuoIdCard = PinAndCard,
     }
 
     [Flags]
@@ -388,6 +430,11 @@ namespace TService
         /// Terminal sendet Status an Anwedung beim nächsten Abholen der Daten (DoRequest)
         /// </summary>
         ReadyWithErrors = 100,
+        // states as the job tables store them: 0 new request, 1 sub-tasks made (InSubTaskQueue), 4 waiting for a retry (Repeating)
+        HostRequest = BeforeWork,
+        InQueue = BeforeWork,
+        HostActive = InSubTaskQueue,
+        Waiting = Repeating,
     }
 
     [Flags]
@@ -403,7 +450,11 @@ namespace TService
         DI = 32,
         DO = 64,
 
-        Unknown = 128
+        Unknown = 128,
+        ClosingDevice = 256,
+        PhgReaderInterface = 512,
+        Reader = 1024,
+        WavenetReaderInterface = 2048,
     }
 
     public enum TSDeviceTypes
@@ -483,7 +534,8 @@ namespace TService
     public enum TSDialogTextModes
     {
         Default = 0,
-        BeginEnd = 1
+        BeginEnd = 1,
+        ActiveTextControl = 2,
     }
     [Flags]
     public enum TSDoorActions
@@ -513,7 +565,9 @@ namespace TService
         WithComeKey = 8,
         WithGoKey = 16,
         WithSpecialKey = 32,
-        WithoutKeyDisabled = 64
+        WithoutKeyDisabled = 64,
+        NoKeyForDoorOpen = None,
+        WithComeGoKeys = WithComeKey | WithGoKey,
     }
     [Flags]
     public enum TSDoorOpeningModes
@@ -528,7 +582,8 @@ namespace TService
         AccessControlSuccessful = 0x0001,
         AccessControlInvalidCard = 0x0002,
         AccessControlUnauthorizedCard = 0x0004,
-        LogAllCards = 0x00008
+        LogAllCards = 0x00008,
+        DisclosurePresence = 0x0010,
     }
     [Flags]
     public enum TSGetLogMode
@@ -565,12 +620,14 @@ namespace TService
     public enum TSHandlingErrorModes
     {
         NoWarningOnSequenceError = 0x0000,
-        WarningOnSequenceError = 0x0001
+        WarningOnSequenceError = 0x0001,
+        SoundingBuzzAsErrorHint = 0x0002,
     }
     public enum TSInfoDisplayModes
     {
         Default = 0,
-        WithComeKey = 1
+        WithComeKey = 1,
+        ShowBalance = 2,
     }
     public enum TSKeyAssignmentModes
     {
@@ -637,7 +694,8 @@ namespace TService
         Message = 0x000040000,
         Debug = 0x000100000,
         Development = 0x000200000,
-        DefaultAll = 0x0000FFFFF
+        DefaultAll = 0x0000FFFFF,
+        None = 0,
     }
     [Flags]
     public enum TSPINModes
@@ -649,7 +707,14 @@ namespace TService
         PINDigits1 = 0x0010,
         PINDigits2 = 0x0020,
         CRCDigits0 = 0x0040,
-        CRCDigits1 = 0x0080
+        CRCDigits1 = 0x0080,
+        Disabled = 0x0100,
+        UseAlwaysCRC = 0x0200,
+        TwoPinChipsAsPin = 0x0400,
+        SixCRCForPin = 0x0800,
+        FourCRCForPin = 0x1000,
+        UseTwoPincodeLSB = 0x2000,
+        UseTwoPincodeMSB = 0x4000,
     }
     public enum TSPriorities
     {
@@ -689,7 +754,11 @@ namespace TService
         CompleteNormal = 1,
         SendAllCards = 2,
         Reset = 4,
-        SetTime = 8
+        SetTime = 8,
+        // names of the same bits used by the ITX device and the sub-task handler
+        CopyHardwareParaToTerminal = CompleteNormal,
+        TransferIDCardsFromDB = SendAllCards,
+        ResetTerminal = Reset,
     }
     [Flags]
     public enum TSSetIDCardToDeviceModes
@@ -697,12 +766,18 @@ namespace TService
         AllCards = 0x0001,
         UpdatedCards = 0x0002,
         CardsWithChangedValidity = 0x0004,
-        CardsWithChangedPresence = 0x0008
+        CardsWithChangedPresence = 0x0008,
+        ChangedUpdated = UpdatedCards,
+        ChangedValidity = CardsWithChangedValidity,
+        ChangedPresence = CardsWithChangedPresence,
+        IDCardsDeleteAll = 0x0010,
+        UseIdCardFile = 0x0020,
     }
     public enum TSSummerTimeChangeModes
     {
         None = 0x0000,
-        MarchToOct = 0x0001
+        MarchToOct = 0x0001,
+        DLSTLocal = 0x0002,
     }
 
     public enum TSTGroup
@@ -946,7 +1021,8 @@ namespace TService
 
         [XmlEnum] TService = 2048,
 
-        [XmlEnum] Cloudtime = 4096
+        [XmlEnum] Cloudtime = 4096,
+        [XmlEnum] Pelnetor = 8192,
     }
 
     [Flags]
@@ -1016,7 +1092,9 @@ namespace TService
         Presence = 2,
         AccessControl = 4,
         AccountInfo = 8,
-        LockSystem = 16
+        LockSystem = 16,
+        AnwesenheitAusTe = 32,
+        ValidityAtime = 64,
     }
     public enum TerminalBaseSnrInfo
     {

@@ -1263,7 +1263,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
 							}
 						}
 
-						var zEBuchungAktion = CreateZEBuchungaktionModel(
+						var zEBuchungAktionFG = CreateZEBuchungaktionModel(
 							name: $"FG_{selectListModel.Name}_{sourceSelectListEntry.EntryText}_{mappingModel.BuchungType}",
 							anzeigeName: $"{(string.IsNullOrWhiteSpace(mappingModel.AnzeigeName) ? sourceSelectListEntry.EntryText : mappingModel.AnzeigeName)}",
 							buchungAktionType: mappingModel.BuchungType,
@@ -1274,7 +1274,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
 							sortierungZeile: startRowIndex,
 							zEBuchungValues: zEBuchungValueModels);
 
-						baktionModels.Add(zEBuchungAktion);
+						baktionModels.Add(zEBuchungAktionFG);
 
 						if (buchungValuesCountForMapping >= 2)
 						{

@@ -5,6 +5,7 @@ using RENBETIX.TService.BusinessLayer.Service;
 using RENBETIX.TService.ComponentDataHub.Interfaces;
 using RENBETIX.TService.ComponentDataHub.Interfaces.ClientServices;
 using RENBETIX.TService.ComponentDataHub.Interfaces.Models;
+using AuthPrincipalModel = RENBETIX.TService.ComponentDataHub.Interfaces.Models.AuthPrincipalModel;
 using RENBETIX.TService.Configuration;
 using RENBETIX.Extensions.Authentication.Abstracts.Exceptions;
 using System.Security.Principal;
@@ -467,7 +468,7 @@ namespace RENBETIX.TService.ComponentDataHub.Services
                     return false;
                 }
 
-                List<DataHub.Service.NSwag.DataModel> Messages = dataHubV2Client.GetMessages(username: jwtUsername, messageType: sMessageType, since: dtSince, mandantToken: dataHubConnection.AuthPrincipalModel.MandantToken, isCheck: true);
+                List<DataHub.Service.NSwag.DataModel> Messages = dataHubV2Client.GetMessages(fromIdentityToken: jwtUsername, messageType: sMessageType, messageFrom: dtSince, mandantToken: dataHubConnection.AuthPrincipalModel.MandantToken, latestOnly: true);
                 TSEnvironment.DbLogger.LogEvent((TSLogCategories.Debug | TSLogCategories.Businesslayer), "DeviceAuthenticationService", $"CheckDirectDataHubConnectionAuthentication ok. dataHubService '{ dataHubService.ConnectionUrl }'", dataHubConnection.DeviceId);
                 return true;
             }

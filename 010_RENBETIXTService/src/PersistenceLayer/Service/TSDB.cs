@@ -1339,6 +1339,11 @@ namespace RENBETIX.TService.PersistenceLayer.Service
             this.LogDB(logCategory, logMessage, logText, deviceID, protocol, null, 0, onlyFileLog);
         }
 
+        public void LogEvent(TSLogCategories logCategory, string logMessage, string logText, int deviceID, string protocol, string result)
+        {
+            LogEvent(logCategory, logMessage, logText, deviceID, protocol, result, 0, false);
+        }
+
         public void LogEvent(TSLogCategories logCategory, string logMessage, string logText, int deviceID, string protocol, string result, long duration)
         {
             LogEvent(logCategory, logMessage, logText, deviceID, protocol, result, duration, false);

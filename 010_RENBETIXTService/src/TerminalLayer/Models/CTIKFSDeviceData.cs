@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using RENBETIX.TService.BusinessLayer.Service;
+using TService;
 
 // ReSharper disable once CheckNamespace
 namespace RENBETIX.TService.TerminalLayer.Models

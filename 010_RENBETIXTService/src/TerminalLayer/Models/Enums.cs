@@ -10,7 +10,8 @@ namespace RENBETIX.TService.TerminalLayer.Models
         /// <summary>
         /// Requested refdata not available in device.
         /// </summary>
-        Eof
+        Eof,
+        NotEOF,
     }
 
     /// <summary>
@@ -40,7 +41,9 @@ namespace RENBETIX.TService.TerminalLayer.Models
     public enum TSSetToDeviceResult
     {
         Error = -1,
-        Ok
+        Ok,
+        Fail = -2,
+        ExceptionError = -3,
     }
 
     public enum TSUpdateParaStringProcessingMode

@@ -7,7 +7,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using TService;
-using TSDatagrammer;
+using static RENBETIX.TService.TerminalLayer.Models.TSDatagrammer;
 
 #pragma warning disable RECS0017 // Method with Boolean return type is ignoring method call result.
 

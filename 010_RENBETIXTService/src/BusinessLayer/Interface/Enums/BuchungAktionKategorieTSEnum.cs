@@ -9,5 +9,7 @@ namespace RENBETIX.TService.BusinessLayer.Interface.Enums
         Zusatzeingabe = 4,
         Projekt = 5,
         Wildcard = 6,
+        Standard = 7,
+        Sollarbeitszeit = 8,
     }
 }

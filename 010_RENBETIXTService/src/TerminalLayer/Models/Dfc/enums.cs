@@ -158,5 +158,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
 
         InfoSelectList,
         FGSelectList,
+        ACCESS,
+        Terminals,
     }
 }

@@ -425,7 +425,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
                 DataSet idcardsDataSet = this._DeviceData.BuildIDCards(whereIDCardsClausel);
 
                 // Nur für Sortierungsinformationen
-                DataSet ds = DeviceData.GetSelectListData("InfoSelectList");
+                DeviceData.GetSelectListData("InfoSelectList"); DataSet ds = DeviceData.DeviceDataSet;
                 if (idcardsDataSet.Tables["IDCards"] != null)
                 {
                     countIDCards = idcardsDataSet.Tables["IDCards"].Rows.Count;
@@ -1381,9 +1381,9 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
                 // ID padded to five digits and the yyMMddHH time stamp, and both are opened in
                 // append mode.
                 FileInfo logParse = new FileInfo(TSEnvironment.LogDirPath + @"\LOGTE\PARSE\" + this.protocolType + this.DeviceID.ToString().PadLeft(5, '0')
-                                + "-" + DateLog.ToString("yyMMddHH") + "parse" + TSTerminal.logTEExtension);
+                                + "-" + DateLog.ToString("yyMMddHH") + "parse" + this.logTEExtension);
                 String logTEName = TSEnvironment.LogDirPath + @"\LOGTE\" + this.protocolType + this.DeviceID.ToString().PadLeft(5, '0')
-                                + "-" + DateLog.ToString("yyMMddHH") + TSTerminal.logTEExtension;
+                                + "-" + DateLog.ToString("yyMMddHH") + this.logTEExtension;
 
                 try
                 {

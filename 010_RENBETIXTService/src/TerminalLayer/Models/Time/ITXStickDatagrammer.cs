@@ -1,7 +1,7 @@
 using System;
 using RENBETIX.TService.BusinessLayer.Service;
 using System.Globalization;
-using DataHub.TService.TerminalLayer.Datagrammer;
+using RENBETIX.TService.TerminalLayer.Datagrammer;
 using TService;
 
 namespace RENBETIX.TService.TerminalLayer.Models.Time

@@ -1661,7 +1661,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
                 {
                     string key = section.ToUpper();
                     string value = string.Empty;
-                    string[] pg = getParameterGroup(section, content, sectionLen);
+                    string[] pg = (string[])getParameterGroup(section, content, sectionLen).ToArray(typeof(string));
                     foreach (string str in pg)
                     {
                         value = value + str;

@@ -1,0 +1,94 @@
+// Database data of a DFC (MasterIV) terminal for its datagrammer: the terminal, the hardware below it
+// (readers, doors), its entrances with their area times, holidays and time-zone intervals.
+using System.Collections;
+using System.Data;
+using RENBETIX.TService.BusinessLayer.Service;
+using TService;
+
+namespace RENBETIX.TService.TerminalLayer.Models.Dfc
+{
+    public class DFCDeviceData : TSDeviceData
+    {
+        public DFCDeviceData(TSLogger logger, TSEnvironment sysenv, int deviceId)
+            : base()
+        {
+            deviceID = deviceId;
+            this.logger = logger;
+            sysEnv = sysenv;
+            DeviceProtocol = TSTerminalProtocols.DFC;
+            UpdEffectMode = TSUpdateEffectModes.Validity | TSUpdateEffectModes.AccessControl;
+            deviceDataSet = new DataSet();
+        }
+
+        public override void BuildDeviceData()
+        {
+            deviceDataSet.Clear();
+            string id = DeviceID.ToString();
+            string childs = "(SELECT DeviceId FROM Hardware WHERE Parent = " + id
+                + " UNION SELECT h2.DeviceId FROM Hardware h1, Hardware h2 WHERE h1.Parent = " + id + " AND h2.Parent = h1.DeviceId)";
+
+            sysEnv.DB.Fill(deviceDataSet, "Terminals",
+                "SELECT t.*, h.DeviceBaseType, h.Parent FROM Terminals t, Hardware h WHERE t.DeviceID = h.DeviceId AND t.DeviceID = " + id);
+            sysEnv.DB.Fill(deviceDataSet, "DeviceChilds",
+                "SELECT DeviceId, Parent, DeviceBaseType, DeviceType, Description FROM Hardware WHERE DeviceId IN " + childs);
+            sysEnv.DB.Fill(deviceDataSet, "Doors", "SELECT * FROM Doors WHERE DeviceId IN " + childs);
+            sysEnv.DB.Fill(deviceDataSet, "CardReaders", "SELECT * FROM CardReaders WHERE DeviceId IN " + childs);
+            sysEnv.DB.Fill(deviceDataSet, "Entrances",
+                "SELECT e.*, e.EntranceId AS RefLocation FROM Entrances e WHERE e.CardReader IN " + childs + " OR e.Door IN " + childs);
+            sysEnv.DB.Fill(deviceDataSet, "ParentEntrances",
+                "SELECT e.EntranceId, e.Door AS DoorId, e.CardReader AS ReaderId, ISNULL(e.LockCode, 0) AS Pin, "
+                + " hd.Parent AS DoorParent, hd.DeviceType AS DoorType, do.ConnectionType AS DoorConnType, do.SubDeviceAdress AS DoorAdress, "
+                + " hr.Parent AS ReaderParent, cr.ReaderType, hr.DeviceBaseType AS ReaderBaseType, cr.ConnectionType AS ReaderConnType, cr.SubDeviceAdress AS ReaderAdress "
+                + " FROM Entrances e, Hardware hd, Doors do, Hardware hr, CardReaders cr "
+                + " WHERE hd.DeviceId = e.Door AND do.DeviceId = e.Door AND hr.DeviceId = e.CardReader AND cr.DeviceId = e.CardReader "
+                + " AND (e.CardReader IN " + childs + " OR e.Door IN " + childs + ")");
+            sysEnv.DB.Fill(deviceDataSet, "DeviceChildsDoorsNoEntrance",
+                "SELECT h.DeviceId, h.Parent, h.DeviceBaseType FROM Hardware h, Doors do WHERE h.DeviceId = do.DeviceId AND h.DeviceId IN " + childs
+                + " AND h.DeviceId NOT IN (SELECT Door FROM Entrances)");
+            sysEnv.DB.Fill(deviceDataSet, "DeviceChildsCardReadersNoEntrance",
+                "SELECT h.DeviceId, h.Parent, h.DeviceBaseType FROM Hardware h, CardReaders cr WHERE h.DeviceId = cr.DeviceId AND h.DeviceId IN " + childs
+                + " AND h.DeviceId NOT IN (SELECT CardReader FROM Entrances)");
+            sysEnv.DB.Fill(deviceDataSet, "AreaEntrances",
+                "SELECT DISTINCT at.AccessProfileId, ea.EntranceId, at.TimeZoneId, "
+                + " CASE WHEN ISNULL(at.IdentMode, 0) = 0 THEN 0 ELSE 1 END AS PinEnabled, at.TimeZoneId AS TimeZoneIdNoPin "
+                + " FROM AreaTimes at, EnteredAreaZonesEntrances ea, Entrances e "
+                + " WHERE at.AreaZoneId = ea.AreaZoneId AND ea.EntranceId = e.EntranceId "
+                + " AND (e.CardReader IN " + childs + " OR e.Door IN " + childs + ")");
+        }
+
+        public override void BuildHolidayProfile()
+        {
+            if (deviceDataSet.Tables.Contains("Holidays")) deviceDataSet.Tables["Holidays"].Clear();
+            sysEnv.DB.Fill(deviceDataSet, "Holidays",
+                "SELECT h.HolidayDate, h.Daytype FROM Holidays h, CalendarHoliday ch, Terminals t "
+                + " WHERE ch.HolidayId = h.HolidayId AND ch.CalendarId = t.CalendarId AND t.DeviceID = " + DeviceID.ToString()
+                + " ORDER BY h.HolidayDate");
+        }
+
+        /// <summary>DFCStructureNames.Time: the time-zone intervals, in a table named after the structure.</summary>
+        public override DataSet GetAdditionalData(params object[] para)
+        {
+            DataSet ds = new DataSet();
+            if (para != null && para.Length > 0 && para[0] is DFCStructureNames name && name == DFCStructureNames.Time)
+            {
+                sysEnv.DB.Fill(ds, name.ToString(), "SELECT * FROM TimeZoneIntervals ORDER BY TimeZoneId, TimeFrom");
+            }
+            return ds;
+        }
+
+        /// <summary>One SetToDevice sub-task with the reset, base-data and time bits of the job's actions.</summary>
+        public override ArrayList BuildHardwareDefSubTasks(string jobPara, int priority)
+        {
+            ArrayList al = new ArrayList();
+            string actionSet = TSEnvironment.GetKeyValue("SetHardwareDefToDeviceActions", jobPara);
+            if (actionSet.Equals("")) actionSet = TSEnvironment.GetKeyValue("ActionSet", jobPara);
+            int.TryParse(actionSet, out int actions);
+            int deviceAction = actions & (int)(TSSttdActions.DoReset | TSSttdActions.SendHWMakeDef | TSSttdActions.SendTime);
+            if (deviceAction != 0)
+            {
+                al.Add(new TSSubSet(TSAppReqCmds.SetToDevice, jobPara + " DeviceAction=" + deviceAction + ";", priority));
+            }
+            return al;
+        }
+    }
+}
