@@ -1,0 +1,172 @@
+// Stand-in for Microsoft SQL Server: T-SQL scalar functions and value conversions registered on the SQLite connection
+// (DATEADD, DATEDIFF, DATEPART, CONVERT with styles, CAST, POWER with integer semantics, CHARINDEX, TSQL collation).
+using System.Globalization;
+using System.Text;
+using Microsoft.Data.Sqlite;
+
+namespace SqlServerStandIn
+{
+    public static class SqlFunctions
+    {
+        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        static readonly string[] DateFormats =
+        {
+            "yyyy-MM-dd HH:mm:ss.fff", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss.fff", "yyyy-MM-ddTHH:mm:ss",
+            "yyyy-MM-dd HH:mm:ss.FFFFFFF", "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy", "yyyyMMdd", "yyyyMMdd HH:mm:ss", "MM/dd/yyyy HH:mm:ss", "MM/dd/yyyy",
+        };
+
+        public static string Fmt(DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss.fff", Inv);
+
+        public static bool TryDate(object v, out DateTime d)
+        {
+            d = default;
+            switch (v)
+            {
+                case null or DBNull: return false;
+                case DateTime dt: d = dt; return true;
+                case long l: d = new DateTime(1900, 1, 1).AddDays(l); return true;
+                case double x: d = new DateTime(1900, 1, 1).AddDays(x); return true;
+                case string s:
+                    s = s.Trim();
+                    return DateTime.TryParseExact(s, DateFormats, Inv, DateTimeStyles.None, out d) || DateTime.TryParse(s, Inv, DateTimeStyles.None, out d);
+            }
+            return false;
+        }
+
+        static DateTime Date(object v) => TryDate(v, out var d) ? d
+            : throw new SqliteException("Conversion failed when converting date and/or time from character string.", 1);
+
+        static bool Null(object v) => v is null or DBNull;
+
+        static string Part(object p) => (p as string ?? "").ToLowerInvariant() switch
+        {
+            "yy" or "yyyy" or "year" => "y", "qq" or "q" or "quarter" => "q", "mm" or "m" or "month" => "m",
+            "dd" or "d" or "day" or "dy" or "y" or "dayofyear" => "d", "wk" or "ww" or "week" => "w", "dw" or "weekday" => "dw",
+            "hh" or "hour" => "h", "mi" or "n" or "minute" => "n", "ss" or "s" or "second" => "s", "ms" or "millisecond" => "ms",
+            var x => x,
+        };
+
+        public static object DateAdd(object part, object n, object d)
+        {
+            if (Null(n) || Null(d)) return null;
+            var v = Date(d); var k = Convert.ToDouble(n, Inv); int i = (int)k;
+            return Fmt(Part(part) switch
+            {
+                "y" => v.AddYears(i), "q" => v.AddMonths(3 * i), "m" => v.AddMonths(i), "d" => v.AddDays(i), "w" => v.AddDays(7 * i),
+                "h" => v.AddHours(i), "n" => v.AddMinutes(i), "s" => v.AddSeconds(i), "ms" => v.AddMilliseconds(i),
+                _ => throw new SqliteException($"'{part}' is not a recognized dateadd option.", 1),
+            });
+        }
+
+        public static object DateDiff(object part, object a, object b)
+        {
+            if (Null(a) || Null(b)) return null;
+            var x = Date(a); var y = Date(b);
+            return Part(part) switch
+            {
+                "y" => (long)(y.Year - x.Year),
+                "q" => (long)((y.Year * 4 + (y.Month - 1) / 3) - (x.Year * 4 + (x.Month - 1) / 3)),
+                "m" => (long)((y.Year * 12 + y.Month) - (x.Year * 12 + x.Month)),
+                "d" => (long)(y.Date - x.Date).TotalDays,
+                "w" => (long)((y.Date.AddDays(-(int)y.DayOfWeek) - x.Date.AddDays(-(int)x.DayOfWeek)).TotalDays / 7),
+                "h" => y.Ticks / TimeSpan.TicksPerHour - x.Ticks / TimeSpan.TicksPerHour,
+                "n" => y.Ticks / TimeSpan.TicksPerMinute - x.Ticks / TimeSpan.TicksPerMinute,
+                "s" => y.Ticks / TimeSpan.TicksPerSecond - x.Ticks / TimeSpan.TicksPerSecond,
+                "ms" => y.Ticks / TimeSpan.TicksPerMillisecond - x.Ticks / TimeSpan.TicksPerMillisecond,
+                _ => throw new SqliteException($"'{part}' is not a recognized datediff option.", 1),
+            };
+        }
+
+        public static object DatePart(object part, object d)
+        {
+            if (Null(d)) return null;
+            var v = Date(d);
+            return (long)(Part(part) switch
+            {
+                "y" => v.Year, "q" => (v.Month - 1) / 3 + 1, "m" => v.Month, "d" => v.Day, "dw" => (int)v.DayOfWeek + 1,
+                "w" => Inv.Calendar.GetWeekOfYear(v, CalendarWeekRule.FirstDay, DayOfWeek.Sunday),
+                "h" => v.Hour, "n" => v.Minute, "s" => v.Second, "ms" => v.Millisecond,
+                _ => throw new SqliteException($"'{part}' is not a recognized datepart option.", 1),
+            });
+        }
+
+        /// <summary>CONVERT(type, value, style) / CAST(value AS type) on SQLite values.</summary>
+        public static object Convert_(object type, object v, object style)
+        {
+            if (Null(v)) return null;
+            var t = ((string)type).ToLowerInvariant().Replace(" ", "");
+            int len = 0;
+            int p = t.IndexOf('(');
+            if (p >= 0) { int.TryParse(t.Substring(p + 1).TrimEnd(')').Split(',')[0], out len); t = t.Substring(0, p); }
+            int st = Null(style) ? 0 : Convert.ToInt32(style, Inv);
+            switch (t)
+            {
+                case "datetime": case "smalldatetime": case "date": case "datetime2":
+                    if (v is string s0 && st != 0)
+                    {
+                        var s = s0.Trim();
+                        var f = st switch { 104 => new[] { "dd.MM.yyyy", "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm" }, 103 => new[] { "dd/MM/yyyy", "dd/MM/yyyy HH:mm:ss" }, 112 => new[] { "yyyyMMdd" }, _ => DateFormats };
+                        if (DateTime.TryParseExact(s, f, Inv, DateTimeStyles.None, out var d1)) return Fmt(t == "date" ? d1.Date : d1);
+                    }
+                    var d = Date(v);
+                    return Fmt(t == "date" ? d.Date : d);
+                case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext":
+                    {
+                        string s;
+                        if (st != 0 && v is string ds && DateTime.TryParseExact(ds, DateFormats, Inv, DateTimeStyles.None, out var dv))
+                            s = dv.ToString(st switch
+                            {
+                                104 => "dd.MM.yyyy", 103 => "dd/MM/yyyy", 112 => "yyyyMMdd", 108 => "HH:mm:ss", 120 => "yyyy-MM-dd HH:mm:ss",
+                                121 => "yyyy-MM-dd HH:mm:ss.fff", 126 => "yyyy-MM-ddTHH:mm:ss.fff", _ => "yyyy-MM-dd HH:mm:ss.fff",
+                            }, Inv);
+                        else s = v switch { double x => x.ToString("0.################", Inv), byte[] b => Encoding.UTF8.GetString(b), _ => Convert.ToString(v, Inv) };
+                        if (len == 0 && (t == "char" || t == "varchar" || t == "nchar" || t == "nvarchar")) len = 30;
+                        if (len > 0 && s.Length > len) s = s.Substring(0, len);
+                        if ((t == "char" || t == "nchar") && s.Length < len) s = s.PadRight(len);
+                        return s;
+                    }
+                case "int": case "bigint": case "smallint": case "tinyint":
+                    if (v is string si) return long.TryParse(si.Trim(), NumberStyles.Integer, Inv, out var l) ? l
+                        : throw new SqliteException($"Conversion failed when converting the varchar value '{si}' to data type {t}.", 1);
+                    return v is double dd ? (long)Math.Truncate(dd) : Convert.ToInt64(v, Inv);
+                case "bit":
+                    if (v is string sb) return sb.Trim().Equals("true", StringComparison.OrdinalIgnoreCase) || sb.Trim() == "1" ? 1L : 0L;
+                    return Convert.ToDouble(v, Inv) != 0 ? 1L : 0L;
+                case "float": case "real": case "decimal": case "numeric": case "money":
+                    var r = Convert.ToDouble(v is string sd ? sd.Trim() : v, Inv);
+                    if (t is "decimal" or "numeric" && p >= 0) { var sc = ((string)type).Split(',', ')'); if (sc.Length > 2 && int.TryParse(sc[1], out var scale)) r = Math.Round(r, scale); }
+                    return r;
+                default:
+                    return v;
+            }
+        }
+
+        public static object Power(object b, object e)
+        {
+            if (Null(b) || Null(e)) return null;
+            if (b is long lb && e is long le)
+            {
+                if (le < 0) return lb == 1 ? 1L : 0L;
+                long r = 1;
+                for (long i = 0; i < le; i++) r = checked(r * lb);
+                return r;
+            }
+            return Math.Pow(Convert.ToDouble(b, Inv), Convert.ToDouble(e, Inv));
+        }
+
+        public static void Register(SqliteConnection c)
+        {
+            c.CreateCollation("TSQL", (a, b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
+            c.CreateFunction<object, object, object, object>("tsql_dateadd", DateAdd, true);
+            c.CreateFunction<object, object, object, object>("tsql_datediff", DateDiff, true);
+            c.CreateFunction<object, object, object>("tsql_datepart", DatePart, true);
+            c.CreateFunction<object, object, object>("tsql_convert", (t, v) => Convert_(t, v, null), true);
+            c.CreateFunction<object, object, object, object>("tsql_convert", Convert_, true);
+            c.CreateFunction<object, object, object>("tsql_cast", (v, t) => Convert_(t, v, null), true);
+            c.CreateFunction<object, object, object>("power", Power, true);
+            c.CreateFunction<object, object>("len", v => Null(v) ? null : (object)(long)Convert.ToString(v, Inv).TrimEnd(' ').Length, true);
+            c.CreateFunction("tsql_newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
+            c.CreateFunction<object, object, object>("charindex", (a, b) => Null(a) || Null(b) ? null : (object)(long)(Convert.ToString(b, Inv).IndexOf(Convert.ToString(a, Inv), StringComparison.OrdinalIgnoreCase) + 1), true);
+        }
+    }
+}
