@@ -194,6 +194,19 @@ namespace SqlServerStandIn
         /// <summary>TYPE_INFO sent to the client for a result column.</summary>
         public static TdsType For(SqlColumn c, List<object[]> rows, int i)
         {
+            var t = ForNullable(c, rows, i);
+            // like SQL Server, NOT NULL columns of fixed-size types go as INT4, BIT, FLT8, DATETIME ... (SqlClient reads them without length)
+            if (!c.Nullable)
+                t.Type = (t.Type, t.Len) switch
+                {
+                    (INTN, 1) => 0x30, (INTN, 2) => 0x34, (INTN, 4) => 0x38, (INTN, 8) => 0x7F, (BITN, _) => 0x32,
+                    (FLTN, 4) => 0x3B, (FLTN, 8) => 0x3E, (MONEYN, 8) => 0x3C, (DATETIMN, 8) => 0x3D, _ => t.Type,
+                };
+            return t;
+        }
+
+        static TdsType ForNullable(SqlColumn c, List<object[]> rows, int i)
+        {
             var name = c.SqlType?.ToLowerInvariant();
             if (string.IsNullOrEmpty(name) || name == "sql_variant")
                 name = rows?.Select(x => x[i]).FirstOrDefault(v => v != null && v is not DBNull) switch
@@ -231,9 +244,15 @@ namespace SqlServerStandIn
             }
         }
 
+        bool Fixed => Type is 0x30 or 0x32 or 0x34 or 0x38 or 0x3B or 0x3C or 0x3D or 0x3E or 0x7F;
+        byte Nullable => Type switch { 0x30 or 0x34 or 0x38 or 0x7F => INTN, 0x32 => BITN, 0x3B or 0x3E => FLTN, 0x3C => MONEYN, 0x3D => DATETIMN, _ => Type };
+        void Pre(TdsWriter w, int n) { if (!Fixed) w.Byte(n); }
+        void Null(TdsWriter w) { if (Fixed) w.Bytes(new byte[Len]); else w.Byte(0); }
+
         public void WriteInfo(TdsWriter w)
         {
             w.Byte(Type);
+            if (Fixed) return;
             switch (Type)
             {
                 case DATEN: break;
@@ -248,31 +267,31 @@ namespace SqlServerStandIn
         public void WriteValue(TdsWriter w, object v)
         {
             bool nul = v == null || v is DBNull;
-            switch (Type)
+            switch (Nullable)
             {
                 case INTN:
-                    if (nul) { w.Byte(0); break; }
+                    if (nul) { Null(w); break; }
                     long l = v is string s0 ? long.Parse(s0, Inv) : Convert.ToInt64(v, Inv);
                     if (Len == 1 && (l < 0 || l > 255) || Len == 2 && (l < short.MinValue || l > short.MaxValue) || Len == 4 && (l < int.MinValue || l > int.MaxValue))
                         throw new SqlEngineException(8115, $"Arithmetic overflow error converting expression to data type {SqlName()}.");
-                    w.Byte(Len); w.UIntN(l, Len); break;
+                    Pre(w, Len); w.UIntN(l, Len); break;
                 case BITN:
-                    if (nul) { w.Byte(0); break; }
-                    w.Byte(1); w.Byte(v is string s1 ? (s1 == "1" || s1.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0) : Convert.ToBoolean(v, Inv) ? 1 : 0); break;
+                    if (nul) { Null(w); break; }
+                    Pre(w, 1); w.Byte(v is string s1 ? (s1 == "1" || s1.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0) : Convert.ToBoolean(v, Inv) ? 1 : 0); break;
                 case FLTN:
-                    if (nul) { w.Byte(0); break; }
+                    if (nul) { Null(w); break; }
                     double dbl = Convert.ToDouble(v, Inv);
-                    if (Len == 4) { w.Byte(4); w.Bytes(BitConverter.GetBytes((float)dbl)); } else { w.Byte(8); w.Bytes(BitConverter.GetBytes(dbl)); }
+                    if (Len == 4) { Pre(w, 4); w.Bytes(BitConverter.GetBytes((float)dbl)); } else { Pre(w, 8); w.Bytes(BitConverter.GetBytes(dbl)); }
                     break;
                 case MONEYN:
                     {
-                        if (nul) { w.Byte(0); break; }
+                        if (nul) { Null(w); break; }
                         long m = (long)decimal.Round(Convert.ToDecimal(v, Inv) * 10000m);
-                        w.Byte(8); w.Int((int)(m >> 32)); w.Int((int)m); break;
+                        Pre(w, 8); w.Int((int)(m >> 32)); w.Int((int)m); break;
                     }
                 case DECIMALN:
                     {
-                        if (nul) { w.Byte(0); break; }
+                        if (nul) { Null(w); break; }
                         var dec = decimal.Round(Convert.ToDecimal(v, Inv), Math.Min((int)Scale, 28), MidpointRounding.AwayFromZero);
                         var mag = BigInteger.Abs(new BigInteger(dec * (decimal)BigInteger.Pow(10, Math.Min((int)Scale, 28))) * BigInteger.Pow(10, Math.Max(0, Scale - 28)));
                         var bytes = mag.ToByteArray(isUnsigned: true);
@@ -280,34 +299,34 @@ namespace SqlServerStandIn
                     }
                 case DATETIMN:
                     {
-                        if (nul) { w.Byte(0); break; }
+                        if (nul) { Null(w); break; }
                         var dt = AsDateTime(v);
                         int days = (dt.Date - Base1900).Days;
                         int ticks = (int)(dt.TimeOfDay.Ticks / (double)TimeSpan.TicksPerSecond * 300 + 0.5);
                         if (ticks >= 300 * 86400) { days++; ticks = 0; }
-                        w.Byte(8); w.Int(days); w.Int(ticks); break;
+                        Pre(w, 8); w.Int(days); w.Int(ticks); break;
                     }
                 case DATEN:
-                    if (nul) { w.Byte(0); break; }
+                    if (nul) { Null(w); break; }
                     w.Byte(3); w.UIntN(AsDateTime(v).Date.Ticks / TimeSpan.TicksPerDay, 3); break;
                 case TIMEN:
-                    if (nul) { w.Byte(0); break; }
+                    if (nul) { Null(w); break; }
                     w.Byte(5); w.UIntN(v is TimeSpan ts ? ts.Ticks : AsDateTime(v).TimeOfDay.Ticks, 5); break;
                 case DATETIME2N:
                     {
-                        if (nul) { w.Byte(0); break; }
+                        if (nul) { Null(w); break; }
                         var dt = AsDateTime(v);
                         w.Byte(8); w.UIntN(dt.TimeOfDay.Ticks, 5); w.UIntN(dt.Ticks / TimeSpan.TicksPerDay, 3); break;
                     }
                 case DATETIMEOFFSETN:
                     {
-                        if (nul) { w.Byte(0); break; }
+                        if (nul) { Null(w); break; }
                         var dto = v is DateTimeOffset o ? o : v is string so ? DateTimeOffset.Parse(so, Inv) : new DateTimeOffset(AsDateTime(v));
                         var utc = dto.UtcDateTime;
                         w.Byte(10); w.UIntN(utc.TimeOfDay.Ticks, 5); w.UIntN(utc.Ticks / TimeSpan.TicksPerDay, 3); w.UShort((int)dto.Offset.TotalMinutes); break;
                     }
                 case GUID:
-                    if (nul) { w.Byte(0); break; }
+                    if (nul) { Null(w); break; }
                     w.Byte(16); w.Bytes((v is Guid g ? g : v is byte[] gb ? new Guid(gb) : Guid.Parse(Convert.ToString(v, Inv))).ToByteArray()); break;
                 case BIGVARBIN:
                     WriteBytes(w, nul ? null : v is byte[] bb ? bb : Encoding.UTF8.GetBytes(Convert.ToString(v, Inv))); break;
