@@ -18,12 +18,12 @@ port_open() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 if ! port_open $SQLPORT; then
   SQL=$ROOT/stubs/SqlServerStandIn/bin/Debug/net10.0/SqlServerStandIn.dll
   [ -f "$SQL" ] || dotnet build "$ROOT/stubs/SqlServerStandIn/SqlServerStandIn.csproj" -nologo -v q
-  dotnet "$SQL" --port $SQLPORT --db "$RUN/TService.db" --schema "$HERE/sql/TServiceSchema.sql" >"$RUN/sqlstandin.log" 2>&1 &
+  dotnet "$SQL" --Port $SQLPORT --Database "$RUN/TService.db" --InitScript "$HERE/sql/TServiceSchema.sql" >"$RUN/sqlstandin.log" 2>&1 &
   SQLPID=$!
   trap 'kill $SQLPID 2>/dev/null || true' EXIT
   for _ in $(seq 100); do port_open $SQLPORT && break; sleep 0.2; done
 fi
 cd "$BIN"
 rm -f "$RUN/tservice.lock"
-echo "TService: app requests on 127.0.0.1:$(grep -o 'name="servicePort"[^/]*<value>[0-9]*' TService.exe.config | grep -o '[0-9]*$'), log in $BIN/log/LOGTS"
+echo "TService: app requests on 127.0.0.1:$(grep -A1 'name="servicePort"' TService.exe.config | grep -o '[0-9]\+'), log in $BIN/log/LOGTS"
 mono-service --no-daemon -l:"$RUN/tservice.lock" -d:"$BIN" -m:TService TService.exe

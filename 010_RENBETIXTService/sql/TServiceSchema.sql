@@ -124,6 +124,10 @@ CREATE TABLE dbo.Doors (
     UnLockingTimeZone int NULL,
     UnblockingTime int NULL,
     LockingTimeZone int NULL,
+    DoorOpeningMode int NULL,
+    MonitoringTime int NULL,
+    ConnectionType int NULL,
+    SubDeviceAdress varchar(10) NULL,
     LastTSUpdate datetime NULL CONSTRAINT DF_Doors_LastTSUpdate DEFAULT (getdate()));
 
 CREATE TABLE dbo.CardReaders (
@@ -132,6 +136,8 @@ CREATE TABLE dbo.CardReaders (
     Description nvarchar(100) NULL,
     Connected int NULL,
     ConnectionNo int NULL,
+    ConnectionType int NULL,
+    SubDeviceAdress varchar(10) NULL,
     LastTSUpdate datetime NULL CONSTRAINT DF_CardReaders_LastTSUpdate DEFAULT (getdate()));
 
 CREATE TABLE dbo.TerminalStates (

@@ -819,7 +819,7 @@ namespace RENBETIX.TService
 
               //neuen Job anlegen
               TSCurrentJobMaker jm = new TSCurrentJobMaker(logger, sysEnv);
-              int ret = jm.Insert(sysEnv.nextLongID, "GetOPModeFromDevice", "DeviceID=0; Action=Automatic;", (int)TSEnvironment.TSJobState.New, (int)TSEnvironment.TSJobID.GetOPModeFromDevice, DateTime.Now);
+              int ret = jm.Insert(sysEnv.nextLongID, "GetOPModeFromDevice", "DeviceID=0; Action=Automatic;", (int)TSPriorities.Low, 3600, DateTime.Now);
             }
             catch (Exception ex)
             {

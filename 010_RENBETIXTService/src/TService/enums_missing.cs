@@ -17,9 +17,10 @@ namespace TService
     [Flags]
     public enum TSDeviceActionSet { KomSetBaseDef = 1, KomSetStamp = 8, KomSetTemplates = 16 }
 
-    // DeviceAction of an ITX/TTS SetToDevice sub-task (ITXDevice tests TSSetHardwareDefToDeviceActions bits)
+    // DeviceAction of an ITX/TTS SetToDevice sub-task (ITXDevice tests TSSetHardwareDefToDeviceActions bits, TTSDevice
+    // TSTerminalActions bits: the display text goes with the base data, SendBase)
     [Flags]
-    public enum TSDeviceActions { LoadDefaultSettings = 1, SetTime = 8, LoadDspTemplate = 16, ChangeMessage = 32 }
+    public enum TSDeviceActions { LoadDefaultSettings = 1, SetTime = 8, LoadDspTemplate = 16, ChangeMessage = 4 }
 
     // ACX SetHardwareDefToDeviceActions bits (2 = cards as in TSDeviceData)
     [Flags]
@@ -58,12 +59,13 @@ namespace TService
         RTE_MDU_ERM = 256, RTE_MDU_FA_STATUS = 513, RTE_RM_FA_STATUS = 514, RTE_RM_ANTIPASSBACK_STATUS = 515, RTE_NO_LICENCE = 4096
     }
 
-    // DeviceAction bits of an ACX/TTS SetToDevice sub-task (1 reset, 2 time as in TSSetToDeviceActions)
+    // DeviceAction bits of an ACX/TTS SetToDevice sub-task (1 reset, 2 time, 4 base data, 128 clear cards as in
+    // TSSetToDeviceActions; the terminal settings and presence go with the ACX device data, SendBase)
     [Flags]
     public enum TSTerminalActions
     {
         Reset = 1, SoftReset = Reset, SetTime = 2, Sync = SetTime, Syncronize = SetTime, SendBase = 4, SetAllCard = 128,
-        GetState = 256, SetTerminalCounter = 512, SetBDEMode = 1024, AutoPresenceControl = 2048, SetPresence = 4096
+        GetState = 256, SetTerminalCounter = SendBase, SetBDEMode = SendBase, AutoPresenceControl = SendBase, SetPresence = SendBase
     }
 
     // Presence.PresenceSourceType (PresenceSourceType.TSTerminalLegacy)

@@ -186,7 +186,7 @@ namespace TService
         /// </summary>
         GetAppReqState = 1,
 
-        [Obsolete("Verwenden Sie stattdessen 'TSAppReqCmds.GetHardwareDef'")]
+        // veraltet: stattdessen 'TSAppReqCmds.GetHardwareDef' (kein [Obsolete]: XmlSerializer liest solche Enum-Werte nicht)
         GetDeviceParaFromDB = 5,
 
         /// <summary>

@@ -129,7 +129,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
                     const int stInProgress = 2; //define from TSClient.dll
 
                     // entweder wird %SubTaskID=<int>% durch Aufruf von RecallTEFromDeviceRepeat erzeugt (bewirkt eine Vorsortierung)
-                    string repeatedSubTaskIDString = TSEnvironment.GetKeyValue("subTaskID", jobpara);
+                    string repeatedSubTaskIDString = TSEnvironment.GetKeyValue("SubTaskID", jobpara);
                     if (string.IsNullOrEmpty(repeatedSubTaskIDString))
                     {
                         repeatedSubTaskID = 0;
@@ -948,7 +948,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
 							}
 							if ((iAction & (int)TSSetHardwareDefToDeviceActions.TransferIDCardsFromDB) != 0)
 							{
-								buildCurrentJob(TSAppReqCmds.SetIDCardsToDevice.ToString(), "SetIDCardToDeviceModes=" + 1.ToString() + "; ");
+								buildCurrentJob(TSAppReqCmds.SetIDCardsToDevice.ToString(), "SetIDCardToDeviceMode=" + 1.ToString() + "; ");
 							}
 						}
 						catch (Exception ex)

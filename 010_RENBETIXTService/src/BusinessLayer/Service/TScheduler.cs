@@ -108,7 +108,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
                     }
                     if (!row.IsNull("ExecTime"))
                     {
-                        execTime = (string)row["ExecTime"];
+                        execTime = ((string)row["ExecTime"]).Trim();
                     }
                     else
                     {

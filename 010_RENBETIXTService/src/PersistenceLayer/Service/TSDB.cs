@@ -866,6 +866,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                       "    Details varchar(2000) NULL, " +
                       "    Method varchar(50) NULL, " +
                       "    Result varchar(20) NULL, " +
+                      "    AppMemory int NULL, " +
                       "    Duration int NULL, " +
                       "     Thread varchar(50) NULL);"; // kommt ggf. weg (im Details angeben)
                 if (ExecuteNonQuery(sql) > -1)

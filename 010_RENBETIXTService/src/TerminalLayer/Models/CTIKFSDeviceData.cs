@@ -26,5 +26,17 @@ namespace RENBETIX.TService.TerminalLayer.Models
         {
             return null;
         }
+
+        /// <summary>
+        /// Setzt alle gültigen IdCards auf gültig (ohne Zeitprofile).
+        /// </summary>
+        public override void SetIdCardsValidityNow(string where)
+        {
+            var cmd = sysEnv.DB.CreateSqlCommand();
+            cmd.Parameters.Add("@DeviceID", SqlDbType.Int).Value = deviceID;
+            cmd.CommandText = "UPDATE IDCardSetStates SET ValidityNow = 1 WHERE DeviceID = @DeviceID AND CardCode IN (SELECT CardCode FROM ("
+                              + SqlValidIdCards(null, false) + ") AS validIdCards)";
+            sysEnv.DB.ExecuteNonQuery(cmd);
+        }
     }
 }

@@ -2,6 +2,7 @@
 // (readers, doors), its entrances with their area times, holidays and time-zone intervals.
 using System.Collections;
 using System.Data;
+using System.Data.SqlClient;
 using RENBETIX.TService.BusinessLayer.Service;
 using TService;
 
@@ -74,6 +75,46 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
                 sysEnv.DB.Fill(ds, name.ToString(), "SELECT * FROM TimeZoneIntervals ORDER BY TimeZoneId, TimeFrom");
             }
             return ds;
+        }
+
+        /// <summary>The select lists of this terminal (SelectListsTerminals, DeviceID 0 = all terminals), by Name and ListType.</summary>
+        public override DataTable GetSelectLists()
+        {
+            var lists = new DataTable("SelectLists");
+            using (var conn = new SqlConnection(TSEnvironment.DataStorageConnectionString))
+            using (var cmd = new SqlCommand("SELECT sl.* FROM SelectLists sl WHERE sl.SelectListID IN"
+                + " (SELECT SelectListID FROM SelectListsTerminals WHERE DeviceID IN (0, @DeviceID))", conn))
+            {
+                cmd.Parameters.Add("@DeviceID", SqlDbType.Int).Value = deviceID;
+                conn.Open();
+                using (var r = cmd.ExecuteReader()) lists.Load(r);
+            }
+            return lists;
+        }
+
+        /// <summary>Entries of one select list of this terminal, with the card of card-dependent lists (CardCode).</summary>
+        public override void GetSelectListData(string listName, TSListTypes listType)
+        {
+            sysEnv.DB.Fill(DeviceDataSet, listName, GetSqlQueryForAllSelectLists(listType, listName));
+        }
+
+        /// <summary>ValidityNow of this terminal's cards (optionally one card): 1 for the valid, 0 for the invalid ones.</summary>
+        public override void SetIdCardsValidityNow(string where)
+        {
+            foreach (var (validity, cards) in new[] { (1, SqlValidIdCards(null, false)), (0, SqlInValidIdCards(null, false)) })
+            {
+                var cmd = sysEnv.DB.CreateSqlCommand();
+                cmd.Parameters.Add("@DeviceID", SqlDbType.Int).Value = deviceID;
+                cmd.Parameters.Add("@Validity", SqlDbType.Int).Value = validity;
+                cmd.CommandText = "UPDATE IDCardSetStates SET ValidityNow = @Validity WHERE DeviceID = @DeviceID"
+                    + " AND CardCode IN (SELECT CardCode FROM (" + cards + ") AS c)";
+                if (!string.IsNullOrEmpty(where))
+                {
+                    cmd.Parameters.Add("@CardCode", SqlDbType.VarChar).Value = where;
+                    cmd.CommandText += " AND CardCode = @CardCode";
+                }
+                sysEnv.DB.ExecuteNonQuery(cmd);
+            }
         }
 
         /// <summary>One SetToDevice sub-task with the reset, base-data and time bits of the job's actions.</summary>
