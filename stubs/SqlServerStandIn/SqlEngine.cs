@@ -135,16 +135,17 @@ namespace SqlServerStandIn
             var def = Def(name) ?? throw new SqlEngineException(208, $"Invalid object name '{name}'.");
             var idx = Enumerable.Range(0, columns.Count).Where(i => def.Col(Unquote(columns[i]))?.Identity != true).ToList();
             foreach (var i in idx) if (def.Col(Unquote(columns[i])) == null) throw new SqlEngineException(207, $"Invalid column name '{columns[i]}'.");
-            var sql = $"INSERT INTO {SqlCatalog.Q(def.Name)} ({string.Join(", ", idx.Select(i => SqlCatalog.Q(Unquote(columns[i]))))}) VALUES ({string.Join(", ", idx.Select(i => "@p" + i))})";
+            // as SqlBulkCopy without KeepNulls: a NULL sent for a column with a default takes the default
+            string Sql(List<int> cols) => $"INSERT INTO {SqlCatalog.Q(def.Name)} ({string.Join(", ", cols.Select(i => SqlCatalog.Q(Unquote(columns[i]))))}) VALUES ({string.Join(", ", cols.Select(i => "@p" + i))})";
             int n = 0;
             Sqlite("SAVEPOINT bulk");
             try
             {
-                using var cmd = new SqliteCommand(sql, conn);
                 foreach (var row in rows)
                 {
-                    cmd.Parameters.Clear();
-                    foreach (var i in idx) cmd.Parameters.AddWithValue("@p" + i, ToDb(row[i]));
+                    var cols = idx.Where(i => !((row[i] == null || row[i] is DBNull) && def.Col(Unquote(columns[i])).Default != null)).ToList();
+                    using var cmd = new SqliteCommand(Sql(cols), conn);
+                    foreach (var i in cols) cmd.Parameters.AddWithValue("@p" + i, ToDb(row[i]));
                     cmd.ExecuteNonQuery(); n++;
                 }
                 Sqlite("RELEASE bulk");

@@ -69,7 +69,7 @@ static void getinfo(char letter, char *out, size_t n)
     char v[128];
     time_t t;
     switch (letter) {
-    case 'V': kv_gets(dir, "firmware", out, n, "ITX V 4.20"); break;
+    case 'V': kv_gets(dir, "firmware", out, n, "ITX V 4.0.7.12"); break;
     case 'S': kv_gets(dir, "serial", v, sizeof v, ""); if (*v) snprintf(out, n, "%s", v); else snprintf(out, n, "10.%s", strrchr(dir, '/') + 1); break;
     case 'K': snprintf(out, n, "%d", lines_count(dir, "cards.txt")); break;
     case 'T': t = dev_now(dir); strftime(out, n, "%Y%m%d%H%M%S", localtime(&t)); break;

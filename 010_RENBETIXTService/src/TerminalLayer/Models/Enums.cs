@@ -11,7 +11,8 @@ namespace RENBETIX.TService.TerminalLayer.Models
         /// Requested refdata not available in device.
         /// </summary>
         Eof,
-        NotEOF,
+        /// <summary>GetTE2DB stopped with events left in the device (time limit, unlicensed terminal): its Ok.</summary>
+        NotEOF = Ok,
     }
 
     /// <summary>
