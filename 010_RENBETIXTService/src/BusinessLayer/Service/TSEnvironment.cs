@@ -20,8 +20,6 @@ namespace RENBETIX.TService.BusinessLayer.Service
 {
     public class TSEnvironment
     {
-        public enum TSJobState { New = 0, InProgress = 1, Ready = 2, Failed = -1 }
-        public enum TSJobID { GetOPModeFromDevice = 105 }
         public enum ITXPingTypeEnum { Standard = 0, Blocking = 1, NonBlocking = 2 }
         public enum ACXPingTypeEnum { Standard = 0, Blocking = 1, NonBlocking = 2 }
 
@@ -136,8 +134,9 @@ namespace RENBETIX.TService.BusinessLayer.Service
 
         public void InitializeDbLogger() { DbLogger = this.DB; }
 
-        /// <summary>Value of "key" in a parameter string "k1=v1; k2=v2;", "" when the key is absent.</summary>
-        public static string GetKeyValue(string key, string paraString, bool ignoreCase = false)
+        /// <summary>Value of "key" in a parameter string "k1=v1; k2=v2;", "" when the key is absent (keys match ignoring case
+        /// unless ignoreCase is false: the scheduler writes "SubTaskID=", the sub-task handler reads "subTaskID").</summary>
+        public static string GetKeyValue(string key, string paraString, bool ignoreCase = true)
         {
             foreach (KeyValuePair<string, string> kv in ParsePara(paraString))
             {
