@@ -151,7 +151,9 @@ namespace RENBETIX.TService.ComponentDataHub.Services
             }
 
             var jwtSecurityToken = jwtValidationResult.ValidatedToken;
-            if (jwtValidationResult.ValidationResult == RENBETIX.Extensions.Authentication.Abstracts.Enums.JWTValidationResultEnum.Expired)
+            // the validator (JWTTokenValidateHandler) reports an expired or soon expiring JWT as RefreshRequired
+            if (jwtValidationResult.ValidationResult == RENBETIX.Extensions.Authentication.Abstracts.Enums.JWTValidationResultEnum.Expired
+                || jwtValidationResult.ValidationResult == RENBETIX.Extensions.Authentication.Abstracts.Enums.JWTValidationResultEnum.RefreshRequired)
             {
                 TSEnvironment.DbLogger.LogEvent((TSLogCategories.Message | TSLogCategories.Businesslayer), nameof(DeviceAuthenticationV2Service), $"SerialNumber '{ dataHubConnection.SerialNumber }' JWT expired!", dataHubConnection.DeviceId);
                 string refreshedJwt = dataHubConnection.AuthenticationClientService.RefreshJWTTokenV2(dataHubConnection.AuthPrincipalModel.AuthToken);
