@@ -4,4 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build TimeAttendance.slnx
-dotnet test TimeAttendance.slnx --no-build
+# one test project at a time: several of them start the DataHub service and the stand-ins on their ports
+dotnet test TimeAttendance.slnx --no-build -m:1
