@@ -189,4 +189,25 @@ public class JobTests
         ((RENBETIX.TService.BusinessLayer.Service.TSEnvironment)Field("sysEnv")).DB.CleanUpDatabase("TE", 365);   // the start's TE housekeeping
         Assert.Equal(0, N("SELECT COUNT(*) FROM TE WHERE DeviceID=70"));
     }
+
+    [Fact]
+    public void BerechtigungsProfilDokumentIsTheSignedProfileOfTheAccessTerminal()
+    {
+        Terminal(60);
+        _F.Scalar("INSERT INTO Hardware (DeviceID, DeviceType, DeviceBaseType, Parent) VALUES (601, 'ReaderMifare', 2, 60); INSERT INTO CardReaders (DeviceID) VALUES (601); " +
+                  "INSERT INTO Hardware (DeviceID, DeviceType, DeviceBaseType, Parent) VALUES (602, 'DoorIO', 3, 60); INSERT INTO Doors (DeviceID) VALUES (602); " +
+                  "INSERT INTO Entrances (EntranceID, Door, CardReader, LockCode) VALUES (600, 602, 601, 5); INSERT INTO AreaZones (AreaZoneID) VALUES (60); " +
+                  "INSERT INTO EnteredAreaZonesEntrances (EntranceID, AreaZoneID) VALUES (600, 60); INSERT INTO AccessProfiles (AccessProfileID) VALUES (60); " +
+                  "INSERT INTO AreaTimes (AccessProfileID, AreaZoneID, TimeZoneID) VALUES (60, 60, 60); INSERT INTO TimeZones (TimeZoneID) VALUES (60); " +
+                  "INSERT INTO TimeZoneIntervals (TimeIntervalID, TimeZoneID, TimeFrom, TimeTo, DayList) VALUES (60, 60, '0700', '1800', 62); " +
+                  "UPDATE IDCards SET Type = NULL, PIN = '1234', AccessProfile = 60 WHERE CardCode = '6001'");
+        string r = _F.Send(Req("GetTCZKBerechtigungsProfilDokument", "DeviceID=60;"));
+        Assert.Equal("DataRaw", Get(r, "tsResponseType"));
+        var signed = RENBETIX.Extensions.Signing.RSA.Services.RSASigningService.VerifyBuffer(TS.SecurityHelperLib.SecurityHelper.GetPublicTServiceRSAKey(), Convert.FromBase64String(Get(r, "tsResponseDataRaw")));
+        Assert.True(signed.Status);
+        string xml = Encoding.UTF8.GetString(signed.BufferSign);
+        Assert.Contains("<Version>8.0</Version>", xml);
+        Assert.Matches("(?s)<ServerZeitzone>.+</ServerZeitzone>.*<KfsId>5</KfsId>.*<Token>6001</Token>.*<Key>1234</Key>.*<RefToken>600</RefToken>.*<ZeitVon>07:00</ZeitVon>", xml);
+        Assert.Contains("Ungültiger Wert für DeviceId=0.", _F.Send(Req("GetTCZKBerechtigungsProfilDokument", "DeviceID=0;")));
+    }
 }

@@ -869,7 +869,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
 			try
 			{
 				var srvTimezone = TimeZoneInfo.Local;
-				var timezoneIana = WindowsToIana(srvTimezone.Id);
+				var timezoneIana = TryIanaToWindows(srvTimezone.Id, out _) ? srvTimezone.Id : WindowsToIana(srvTimezone.Id); // Mono: Local.Id ist bereits IANA
 				TSEnvironment.DbLogger.LogEvent(TSLogCategories.Debug | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sSendBaseData"),
 					"CreateServerZeitzone: Windows-TZ: '" + srvTimezone.Id + "' to IANA-TZ: '" + timezoneIana + "'");
 				return timezoneIana;
