@@ -530,7 +530,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
 			try
 			{
 				TimeZoneInfo localZone = TimeZoneInfo.Local;
-				var ianaTimeZoneId = TZConvert.WindowsToIana(localZone.Id);
+				var ianaTimeZoneId = TZConvert.TryIanaToWindows(localZone.Id, out _) ? localZone.Id : TZConvert.WindowsToIana(localZone.Id); // Mono: Local.Id ist bereits IANA
 				TSEnvironment.DbLogger.LogEvent(TSLogCategories.Debug | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sSendBaseData"), $"CreateServerZeitzone: Windows-TZ: '{localZone.Id}' to IANA-TZ: '{ianaTimeZoneId}'");
 				return ianaTimeZoneId;
 			}
