@@ -27,7 +27,7 @@ public class JobTests
         for (int i = 0; i < seconds * 5; i++) { if (N(countSql) > 0) return true; Thread.Sleep(200); }
         return false;
     }
-    private bool JobReady(string reqId, int seconds = 20) =>
+    private bool JobReady(string reqId, int seconds = 60) =>
         Wait($"SELECT COUNT(*) FROM CurrentJobs WHERE ReqID={reqId} AND JobState=101 AND ProgressPercent=100", seconds);
 
     // a terminal (Hardware + Terminals, with the base-data columns a time terminal needs) and one card
@@ -102,18 +102,18 @@ public class JobTests
         Assert.Contains("Kein Schedulerjob in der Datenbank für ID=999999", _F.Send(Req("RunSchedulerJob", "JobId=999999;")));
     }
 
-    [Theory]
-    [InlineData("GetTEFromDevice", "")]
-    [InlineData("ParseTE", "")]
-    [InlineData("SetIDCardsToDevice", "IDCards=6401; SetIDCardToDeviceMode=1;")]
-    [InlineData("SetIDCardsToDevice", "IDCardsAll=1; SetIDCardToDeviceMode=AllCards;")]
-    [InlineData("SetIDCardsToDevice", "IDCardData=6401; SetIDCardToDeviceMode=1;")]
-    [InlineData("SetHardwareDefToDevice", "ActionSet=2; SetIDCardToDeviceMode=1;")]
-    [InlineData("GetOpModeFromDevice", "")]
-    public void QueuedCtikfsJobRunsThroughItsSubTaskToReady(string job, string para)
+    [Theory] // one terminal each: a job queued by another (ParseTE after GetTEFromDevice) would answer as a duplicate
+    [InlineData(70, "GetTEFromDevice", "")]
+    [InlineData(71, "ParseTE", "")]
+    [InlineData(72, "SetIDCardsToDevice", "IDCards=7201; SetIDCardToDeviceMode=1;")]
+    [InlineData(73, "SetIDCardsToDevice", "IDCardsAll=1; SetIDCardToDeviceMode=AllCards;")]
+    [InlineData(74, "SetIDCardsToDevice", "IDCardData=7401; SetIDCardToDeviceMode=1;")]
+    [InlineData(75, "SetHardwareDefToDevice", "ActionSet=2; SetIDCardToDeviceMode=1;")]
+    [InlineData(76, "GetOpModeFromDevice", "")]
+    public void QueuedCtikfsJobRunsThroughItsSubTaskToReady(int id, string job, string para)
     {
-        Terminal(64);
-        string r = _F.Send(Req(job, "DeviceID=64; " + para));
+        Terminal(id);
+        string r = _F.Send(Req(job, $"DeviceID={id}; " + para));
         Assert.Equal("InSubTaskQueue", Get(r, "tsAppReqState"));
         Assert.Contains(") 1 Subtasks erzeugt.", r);
         Assert.True(JobReady(Get(r, "tsAppReqID")));

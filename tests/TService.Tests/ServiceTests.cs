@@ -89,6 +89,8 @@ public class ServiceTests
         Assert.Contains("State=Running;", r);
         for (int i = 0; i < 50 && Convert.ToInt32(_F.Scalar("SELECT COUNT(*) FROM Log WHERE Message = 'TService gestartet'")) == 0; i++) Thread.Sleep(100);
         Assert.Equal(1, Convert.ToInt32(_F.Scalar("SELECT COUNT(*) FROM Log WHERE Message = 'TService gestartet'")));
+        // the base schema (1.2.3000) was brought to the latest version by the service's own UpdateDataBase
+        Assert.Equal("1.6.2", _F.Scalar("SELECT DBVersion FROM MetaData").ToString().Trim());
     }
 
     [Fact]
