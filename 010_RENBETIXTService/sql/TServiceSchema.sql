@@ -317,7 +317,7 @@ CREATE TABLE dbo.IDCards (
 CREATE TABLE dbo.IDCardSetStates (
     DeviceID int NOT NULL,
     CardCode char(22) NOT NULL,
-    LastTSUpdateInLastSetting datetime NULL,
+    LastTSUpdateInLastSetting datetime NULL CONSTRAINT DF_IDCardSetStates_LastTSUpdateInLastSetting DEFAULT '20000101',
     LastSendTime datetime NULL,
     ValidityInLastSetting int NULL,
     ValidityNow int NULL,
