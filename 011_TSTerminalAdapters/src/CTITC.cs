@@ -16,6 +16,7 @@ using RENBETIX.Extensions.ZW.Abstracts.Models;
 using RENBETIX.TService.BusinessLayer.Interface;
 using RENBETIX.TService.BusinessLayer.Service;
 using RENBETIX.TService.Configuration;
+using RENBETIX.TService.Licence;
 using RENBETIX.TService.TerminalLayer.Models;
 using Newtonsoft.Json;
 using TService;
@@ -148,19 +149,6 @@ namespace TS.TerminalAdapters.TerminalAdapters
             return Command("PROFILE " + Convert.ToBase64String(profil.DokumentBuffer));
         }
 
-        /// <summary>The reader takes its cards only as the whole access profile.</summary>
-        public override TSSetToDeviceResult SendIdCard(IdCardModel idCardModel)
-        {
-            Log(TSLogCategories.Error, "Senden einzelner Ausweise nicht unterstützt.");
-            return TSSetToDeviceResult.Error;
-        }
-
-        /// <summary>The reader has no card enrolment.</summary>
-        public override int ReceiveIdCards() => 0;
-
-        /// <summary>The reader keeps no base data of its own to read back.</summary>
-        public override int ReceiveBaseData() => 0;
-
         #endregion
 
         #region events / info
@@ -204,6 +192,17 @@ namespace TS.TerminalAdapters.TerminalAdapters
         {
             base.ApplyBooking(te, buchung);
             ApplyEntrance(_EntranceService, te, buchung);
+        }
+
+        /// <summary>A serial-number licence counts only for the serial number the reader reports, not the one in its row.</summary>
+        public override bool CheckTerminalLicence(TSLicence licence)
+        {
+            string rowSerialNumber = _SerialNumber;
+            _SerialNumber = null;
+            if (Connect()) { ReceiveTerminalInfo(); Disconnect(); }
+            bool licensed = base.CheckTerminalLicence(licence);
+            _SerialNumber = _SerialNumber ?? rowSerialNumber;
+            return licensed;
         }
 
         public override bool ReceiveTerminalInfo()

@@ -24,7 +24,6 @@ namespace TS.TerminalAdapters.TerminalAdapters
     {
         public const string EventTypeBuchung = nameof(BuchungModel);
         public const string EventTypeHeartbeat = nameof(HeartbeatModel);
-        public const string EventTypeIdCard = nameof(IdCardModel);
         public const string MessageTypeTerminal = nameof(TerminalModel);
         public const string MessageTypeSelectList = nameof(SelectListModel);
         public const string MessageTypeIdCard = nameof(IdCardModel);
@@ -307,35 +306,6 @@ namespace TS.TerminalAdapters.TerminalAdapters
                 MarkIdCardsSent(idCards);
             }
             return result;
-        }
-
-        public override TSSetToDeviceResult SendIdCard(IdCardModel idCardModel)
-        {
-            if (idCardModel == null) throw new ArgumentNullException(nameof(idCardModel));
-            var result = SendMessage(MessageTypeIdCard, (new[] { idCardModel }, idCardModel.CardCode));
-            if (result == TSSetToDeviceResult.Ok) MarkIdCardsSent(new[] { idCardModel });
-            return result;
-        }
-
-        /// <summary>Cards enrolled at the terminal (events "IdCardModel") are taken into the card table.</summary>
-        public override int ReceiveIdCards()
-        {
-            int count = 0;
-            foreach (var ev in GetTerminalEvents(EventTypeIdCard, null))
-            {
-                var idCard = JsonConvert.DeserializeObject<IdCardModel>(ev.Data ?? "");
-                if (idCard == null || string.IsNullOrWhiteSpace(idCard.CardCode)) continue;
-                _IdCardService.ProcessIdCard(idCard);
-                count++;
-            }
-            return count;
-        }
-
-        /// <summary>A DataHub terminal keeps no base data of its own to read back.</summary>
-        public override int ReceiveBaseData()
-        {
-            Log(TSLogCategories.Message, "Basisdaten werden vom Terminal nicht zurückgelesen.");
-            return 0;
         }
 
         #endregion

@@ -138,11 +138,14 @@ namespace TS.TerminalAdapters.TerminalAdapters
 
         public abstract DateTime ReceiveTime();
 
-        public abstract int ReceiveBaseData();
+        // nothing in the TService calls these four members of ITerminalAdapter
+        public int ReceiveBaseData() => throw new NotSupportedException();
 
-        public abstract TSSetToDeviceResult SendIdCard(IdCardModel idCardModel);
+        public TSSetToDeviceResult SendIdCard(IdCardModel idCardModel) => throw new NotSupportedException();
 
-        public abstract int ReceiveIdCards();
+        public int ReceiveIdCards() => throw new NotSupportedException();
+
+        public void TerminalEventsNoLicenceDelete() => throw new NotSupportedException();
 
         public virtual int ReceiveIdCardCount() => _IdCardCount;
 
@@ -318,17 +321,6 @@ namespace TS.TerminalAdapters.TerminalAdapters
                 if (card != null) return card.CardCode;
             }
             return string.IsNullOrWhiteSpace(buchung.IdentmediumToken) ? buchung.PersonToken : buchung.IdentmediumToken;
-        }
-
-        /// <summary>Marks the NOLICENCE markers of this terminal as deleted.</summary>
-        public virtual void TerminalEventsNoLicenceDelete()
-        {
-            foreach (var te in _TerminalEventService.GetByTEStorageState(TEStorageStates.Parsed, DeviceId) ?? new TerminalEventModel[0])
-            {
-                if (te.RefDeviceId != DeviceId || te.CardCode == null || te.CardCode.IndexOf("NOLICENCE", StringComparison.Ordinal) < 0) continue;
-                te.TEStorageState = TEStorageStates.Deleted;
-                _TerminalEventService.Edit(te);
-            }
         }
 
         #endregion

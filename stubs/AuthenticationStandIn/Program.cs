@@ -18,6 +18,7 @@ namespace AuthenticationStandIn
         public string MandantKurzname { get; set; }
         public string Description { get; set; }
         public bool IsActive { get; set; }
+        public string MandantAblaufDatum { get; set; }
     }
 
     public record AuthenticateMATRequest(string MandantAccessTokenSecret, string MandantToken);
@@ -55,7 +56,7 @@ namespace AuthenticationStandIn
                     ["AuthSessionToken"] = Guid.NewGuid().ToString("N"), ["AuthToken"] = mat.Token, ["Key"] = mat.Token,
                     ["MandantToken"] = mat.MandantToken, ["MandantKurzname"] = mat.MandantKurzname ?? "", ["ProviderType"] = "MAT",
                     ["LastName"] = mat.Description ?? "", ["FirstName"] = "", ["EMail"] = "", ["UserAnzeigeName"] = mat.Description ?? "",
-                    ["IsSysAdmin"] = "false", ["AuthenticationType"] = "0", ["Type"] = "2", ["MandantAblaufDatum"] = "2099-12-31T00:00:00",
+                    ["IsSysAdmin"] = "false", ["AuthenticationType"] = "0", ["Type"] = "2", ["MandantAblaufDatum"] = mat.MandantAblaufDatum ?? "",
                     ["Version"] = "5", ["IdentityToken"] = mat.Token, ["DeviceName"] = mat.Description ?? "", ["UserName"] = mat.Token
                 };
                 var token = new JwtSecurityToken("AuthenticationStandIn", null, claims.Select(c => new Claim(c.Key, c.Value)),

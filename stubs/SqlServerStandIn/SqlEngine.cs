@@ -871,8 +871,7 @@ namespace SqlServerStandIn
                     {
                         case "COUNT": return new ColDef { Type = "int", Nullable = false };
                         case "COUNT_BIG": return new ColDef { Type = "bigint", Nullable = false };
-                        case "GETDATE": case "GETUTCDATE": case "DATEADD": case "SYSDATETIME": return T("datetime");
-                        case "DATEDIFF": case "DATEPART": case "LEN": case "CHARINDEX": return T("int");
+                        case "GETDATE": case "DATEADD": return T("datetime");
                         case "SCOPE_IDENTITY": case "IDENT_CURRENT": return T("decimal");
                         case "UPPER": case "LOWER": case "LTRIM": case "RTRIM": case "REPLACE": case "SUBSTRING": case "LEFT": case "RIGHT": return T("nvarchar", 4000);
                     }

@@ -58,38 +58,6 @@ namespace SqlServerStandIn
             });
         }
 
-        public static object DateDiff(object part, object a, object b)
-        {
-            if (Null(a) || Null(b)) return null;
-            var x = Date(a); var y = Date(b);
-            return Part(part) switch
-            {
-                "y" => (long)(y.Year - x.Year),
-                "q" => (long)((y.Year * 4 + (y.Month - 1) / 3) - (x.Year * 4 + (x.Month - 1) / 3)),
-                "m" => (long)((y.Year * 12 + y.Month) - (x.Year * 12 + x.Month)),
-                "d" => (long)(y.Date - x.Date).TotalDays,
-                "w" => (long)((y.Date.AddDays(-(int)y.DayOfWeek) - x.Date.AddDays(-(int)x.DayOfWeek)).TotalDays / 7),
-                "h" => y.Ticks / TimeSpan.TicksPerHour - x.Ticks / TimeSpan.TicksPerHour,
-                "n" => y.Ticks / TimeSpan.TicksPerMinute - x.Ticks / TimeSpan.TicksPerMinute,
-                "s" => y.Ticks / TimeSpan.TicksPerSecond - x.Ticks / TimeSpan.TicksPerSecond,
-                "ms" => y.Ticks / TimeSpan.TicksPerMillisecond - x.Ticks / TimeSpan.TicksPerMillisecond,
-                _ => throw new SqliteException($"'{part}' is not a recognized datediff option.", 1),
-            };
-        }
-
-        public static object DatePart(object part, object d)
-        {
-            if (Null(d)) return null;
-            var v = Date(d);
-            return (long)(Part(part) switch
-            {
-                "y" => v.Year, "q" => (v.Month - 1) / 3 + 1, "m" => v.Month, "d" => v.Day, "dw" => (int)v.DayOfWeek + 1,
-                "w" => Inv.Calendar.GetWeekOfYear(v, CalendarWeekRule.FirstDay, DayOfWeek.Sunday),
-                "h" => v.Hour, "n" => v.Minute, "s" => v.Second, "ms" => v.Millisecond,
-                _ => throw new SqliteException($"'{part}' is not a recognized datepart option.", 1),
-            });
-        }
-
         /// <summary>CONVERT(type, value, style) / CAST(value AS type) on SQLite values.</summary>
         public static object Convert_(object type, object v, object style)
         {
@@ -158,15 +126,11 @@ namespace SqlServerStandIn
         {
             c.CreateCollation("TSQL", (a, b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
             c.CreateFunction<object, object, object, object>("tsql_dateadd", DateAdd, true);
-            c.CreateFunction<object, object, object, object>("tsql_datediff", DateDiff, true);
-            c.CreateFunction<object, object, object>("tsql_datepart", DatePart, true);
             c.CreateFunction<object, object, object>("tsql_convert", (t, v) => Convert_(t, v, null), true);
             c.CreateFunction<object, object, object, object>("tsql_convert", Convert_, true);
             c.CreateFunction<object, object, object>("tsql_cast", (v, t) => Convert_(t, v, null), true);
             c.CreateFunction<object, object, object>("power", Power, true);
-            c.CreateFunction<object, object>("len", v => Null(v) ? null : (object)(long)Convert.ToString(v, Inv).TrimEnd(' ').Length, true);
             c.CreateFunction("tsql_newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
-            c.CreateFunction<object, object, object>("charindex", (a, b) => Null(a) || Null(b) ? null : (object)(long)(Convert.ToString(b, Inv).IndexOf(Convert.ToString(a, Inv), StringComparison.OrdinalIgnoreCase) + 1), true);
         }
     }
 }

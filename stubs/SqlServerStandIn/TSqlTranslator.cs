@@ -129,12 +129,8 @@ namespace SqlServerStandIn
                 {
                     o.Add(u switch
                     {
-                        "@@IDENTITY" => "last_insert_rowid()",
-                        "@@ROWCOUNT" => "changes()",
                         "@@MICROSOFTVERSION" => MicrosoftVersion.ToString(CultureInfo.InvariantCulture),
                         "@@TRANCOUNT" => TranCount().ToString(CultureInfo.InvariantCulture),
-                        "@@SPID" => "51",
-                        "@@VERSION" => "'Microsoft SQL Server 2019 (SQLite stand-in)'",
                         _ => throw new SqlEngineException(137, $"Must declare the scalar variable \"{t.Text}\".", 15),
                     });
                     continue;
@@ -152,13 +148,12 @@ namespace SqlServerStandIn
                     {
                         case "ISNULL": o.Add("ifnull"); continue;
                         case "SUBSTRING": o.Add("substr"); continue;
-                        case "GETDATE": case "CURRENT_TIMESTAMP": case "SYSDATETIME": o.Add(Now); i = close; continue;
-                        case "GETUTCDATE": o.Add("strftime('%Y-%m-%d %H:%M:%f','now')"); i = close; continue;
+                        case "GETDATE": o.Add(Now); i = close; continue;
                         case "NEWID": o.Add("tsql_newid()"); i = close; continue;
                         case "SCOPE_IDENTITY": o.Add("last_insert_rowid()"); i = close; continue;
                         case "IDENT_CURRENT":
                             o.Add($"(SELECT seq FROM sqlite_sequence WHERE name = {Sub(i + 2, close - 1)} COLLATE NOCASE)"); i = close; continue;
-                        case "DATEADD": case "DATEDIFF": case "DATEPART": case "DATENAME":
+                        case "DATEADD":
                             o.Add("tsql_" + u.ToLowerInvariant() + "('" + toks[i + 2].Text.ToLowerInvariant() + "'");
                             i += 2; depth++; funcs.Push((depth, false)); continue;   // the ',' and args follow
                         case "CAST":

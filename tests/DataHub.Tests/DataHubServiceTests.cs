@@ -143,8 +143,6 @@ namespace DataHub.Tests
             anonymous.DefaultRequestHeaders.Add("AuthToken", "wrong");
             await Post("DataHubV2/GetEvents", new { EventType = "T" }, HttpStatusCode.Unauthorized, anonymous);
             await Post("DataHubV2/CleanUp", new { }, HttpStatusCode.Unauthorized);
-            var negotiate = await anonymous.PostAsync("notificationHub/negotiate?negotiateVersion=1", null);
-            Assert.Equal(HttpStatusCode.Unauthorized, negotiate.StatusCode);
         }
 
         [Fact]

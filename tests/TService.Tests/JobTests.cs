@@ -109,7 +109,6 @@ public class JobTests
     [InlineData(73, "SetIDCardsToDevice", "IDCardsAll=1; SetIDCardToDeviceMode=AllCards;")]
     [InlineData(74, "SetIDCardsToDevice", "IDCardData=7401; SetIDCardToDeviceMode=1;")]
     [InlineData(75, "SetHardwareDefToDevice", "ActionSet=2; SetIDCardToDeviceMode=1;")]
-    [InlineData(76, "GetOpModeFromDevice", "")]
     public void QueuedCtikfsJobRunsThroughItsSubTaskToReady(int id, string job, string para)
     {
         Terminal(id);

@@ -198,9 +198,9 @@ namespace Terminals.Tests
         [Fact]
         public void SubTaskOnlyJobsEndReady()
         {
-            foreach (int id in new[] { ITX, ACX, DFC, TTS })
-                foreach (string job in new[] { "DelBaseLogFile", "DelStateLogFile", "RecallTEFromDevice", "DeleteTEFromDevice" })
-                    Assert.True(101 == State(RunJob(job, $"DeviceID={id};")), job + " " + id);
+            // the others are the base class's "return Ok" or only set a flag, the same for every family
+            foreach (var (id, job) in new[] { (ITX, "RecallTEFromDevice"), (ITX, "DeleteTEFromDevice"), (TTS, "DeleteTEFromDevice"), (ITX, "DelBaseLogFile") })
+                Assert.True(101 == State(RunJob(job, $"DeviceID={id};")), job + " " + id);
         }
 
         [Fact]

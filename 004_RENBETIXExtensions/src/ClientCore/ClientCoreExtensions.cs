@@ -18,7 +18,7 @@ namespace RENBETIX.Extensions.ClientCore.Extensions
         }
 
         /// <summary>
-        /// Registriert einen typisierten HttpClient; ein DelegatingHandler wird vorgeschaltet, jeder andere Handler ist der primäre Handler
+        /// Registriert einen typisierten HttpClient mit THandler als primärem Handler
         /// </summary>
         public static IServiceCollection AddHttpClientWithBuilder<TClient, TImplementation, TBuilder, THandler>(this IServiceCollection services)
             where TClient : class
@@ -26,16 +26,8 @@ namespace RENBETIX.Extensions.ClientCore.Extensions
             where TBuilder : class, IClientCoreHttpClientBuilder
             where THandler : HttpMessageHandler
         {
-            var builder = services.AddHttpClient<TClient, TImplementation>();
-
-            if (typeof(DelegatingHandler).IsAssignableFrom(typeof(THandler)))
-            {
-                builder.AddHttpMessageHandler(sp => (DelegatingHandler)(HttpMessageHandler)sp.GetRequiredService<THandler>());
-            }
-            else
-            {
-                builder.ConfigurePrimaryHttpMessageHandler(sp => ActivatorUtilities.GetServiceOrCreateInstance<THandler>(sp));
-            }
+            services.AddHttpClient<TClient, TImplementation>()
+                .ConfigurePrimaryHttpMessageHandler(sp => ActivatorUtilities.GetServiceOrCreateInstance<THandler>(sp));
 
             return services;
         }

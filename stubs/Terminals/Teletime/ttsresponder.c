@@ -20,51 +20,25 @@
 #include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
+#include "../common.h"
 
 static volatile sig_atomic_t stop;
 static void on_signal(int s) { (void)s; stop = 1; }
 
-static long state_get(const char *tdir, const char *key)
+/* Writes booking number idx of bookings.txt as a Teletime booking line; 0 when there is none. */
+static int booking(const char *tdir, long idx, char *out, size_t n)
 {
-    char p[1200], line[256];
-    long v = 0;
-    snprintf(p, sizeof p, "%s/state.txt", tdir);
-    FILE *f = fopen(p, "r");
-    while (f && fgets(line, sizeof line, f))
-        if (!strncmp(line, key, strlen(key)) && line[strlen(key)] == '=') v = atol(line + strlen(key) + 1);
-    if (f) fclose(f);
-    return v;
+    struct booking b;
+    if (!bk_get(tdir, (int)idx, &b)) return 0;
+    snprintf(out, n, "%s, %d.%d.%04d, %d:%02d:%02d, %s, %s, 001, 1, ", b.card, b.when.tm_mday, b.when.tm_mon + 1,
+             b.when.tm_year + 1900, b.when.tm_hour, b.when.tm_min, b.when.tm_sec, b.kind, *b.fg ? b.fg : "0");
+    return 1;
 }
 
 static void state_set(const char *tdir, long given, long deleted)
 {
-    char p[1200];
-    snprintf(p, sizeof p, "%s/state.txt", tdir);
-    FILE *f = fopen(p, "w");
-    if (f) { fprintf(f, "given=%ld\ndeleted=%ld\n", given, deleted); fclose(f); }
-}
-
-/* Writes booking number idx of bookings.txt as a Teletime booking line; 0 when there is none. */
-static int booking(const char *tdir, long idx, char *out, size_t n)
-{
-    char p[1200], line[512], pin[64], when[32], kind[16], fg[16];
-    int y, mo, d, h, mi, s = 0;
-    long i = 0;
-    snprintf(p, sizeof p, "%s/bookings.txt", tdir);
-    FILE *f = fopen(p, "r");
-    while (f && fgets(line, sizeof line, f)) {
-        line[strcspn(line, "#\r\n")] = 0;
-        strcpy(fg, "0");
-        if (sscanf(line, "%63s %31s %15s %15s", pin, when, kind, fg) < 3) continue;
-        size_t l = strlen(when);
-        if ((l != 12 && l != 14) || sscanf(when, "%4d%2d%2d%2d%2d%2d", &y, &mo, &d, &h, &mi, &s) < 5) continue;
-        if (i++ != idx) continue;
-        snprintf(out, n, "%s, %d.%d.%04d, %d:%02d:%02d, %s, %s, 001, 1, ", pin, d, mo, y, h, mi, l == 14 ? s : 0, kind, fg);
-        fclose(f);
-        return 1;
-    }
-    if (f) fclose(f);
-    return 0;
+    kv_set(tdir, "given", given);
+    kv_set(tdir, "deleted", deleted);
 }
 
 static void answer(const char *xdir, const char *name)
@@ -81,7 +55,7 @@ static void answer(const char *xdir, const char *name)
     FILE *out = fopen(tmp, "w");
     if (!out) { fclose(in); return; }
     int cmd = name[5] - '0';
-    long given = state_get(tdir, "given"), deleted = state_get(tdir, "deleted");
+    long given = kv_get(tdir, "given", 0), deleted = kv_get(tdir, "deleted", 0);
     if (!fgets(line, sizeof line, in)) line[0] = 0;               /* "<command name>0" */
     if (cmd == 2) {
         char cp[1300];

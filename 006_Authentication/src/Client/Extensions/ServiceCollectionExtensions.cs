@@ -10,17 +10,6 @@ namespace Authentication.Client.Extensions
     public static class ServiceCollectionExtensions
     {
         /// <summary>
-        /// Registriert den <see cref="AuthenticationClient"/> mit einem eigenen <see cref="IAuthenticationHttpClientBuilder"/>.
-        /// </summary>
-        public static IServiceCollection AddRENBETIXAuthenticationClient<THttpClientBuilder, THttpClientHandler>(this IServiceCollection services)
-            where THttpClientBuilder : class, IAuthenticationHttpClientBuilder
-            where THttpClientHandler : HttpClientHandler
-        {
-            services.AddScoped<IAuthenticationHttpClientBuilder, THttpClientBuilder>();
-            return services.AddHttpClientWithBuilder<AuthenticationClient, AuthenticationClient, IAuthenticationHttpClientBuilder, THttpClientHandler>();
-        }
-
-        /// <summary>
         /// Registriert den <see cref="AuthenticationClient"/>; configure setzt die URL des Authentication-Service und läuft bei jeder Erzeugung des Clients.
         /// </summary>
         public static IServiceCollection AddRENBETIXAuthenticationClient(this IServiceCollection services,

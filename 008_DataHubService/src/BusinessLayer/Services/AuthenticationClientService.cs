@@ -36,7 +36,6 @@ namespace DataHub.Service.BusinessLayer.Services
                 {
                     var _validationResult = _JwtValidateHandler.Validate(authenticationToken);
 
-                    // Valid, or RefreshRequired for a token that validated but expires soon: 005's names for "Success".
                     if (_validationResult.ValidationResult != RENBETIX.Extensions.Authentication.Abstracts.Enums.JWTValidationResultEnum.Valid && _validationResult.ValidatedToken == null)
                     {
                         _logger.LogWarning("JWT invalid!");

@@ -12,19 +12,17 @@ namespace RENBETIX.Extensions.Authentication.AuthenticationHandler
 {
     /// <summary>
     /// Scheme "Jwt": the header "Jwt" must carry a JWT signed by the authentication service and
-    /// not expired. Its authentication data become the claims of the principal.
+    /// not expired. Its identity token becomes the claim of the principal.
     /// </summary>
     public class JWTAuthenticationHandler : Microsoft.AspNetCore.Authentication.AuthenticationHandler<AuthenticationSchemeOptions>
     {
         private readonly IJWTTokenValidateHandler _JwtTokenValidateHandler;
-        private readonly IMandantResolveHandler _MandantResolveHandler;
 
         public JWTAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder,
-            IJWTTokenValidateHandler jwtTokenValidateHandler, IMandantResolveHandler mandantResolveHandler)
+            IJWTTokenValidateHandler jwtTokenValidateHandler)
             : base(options, logger, encoder)
         {
             _JwtTokenValidateHandler = jwtTokenValidateHandler ?? throw new ArgumentNullException(nameof(jwtTokenValidateHandler));
-            _MandantResolveHandler = mandantResolveHandler ?? throw new ArgumentNullException(nameof(mandantResolveHandler));
         }
 
         protected override Task<AuthenticateResult> HandleAuthenticateAsync()
@@ -35,8 +33,7 @@ namespace RENBETIX.Extensions.Authentication.AuthenticationHandler
 
             var validationResult = _JwtTokenValidateHandler.Validate(jwt);
             // RefreshRequired with a validated token is a valid token close to its expiry.
-            if (validationResult.ValidatedToken == null ||
-                (validationResult.ValidationResult != JWTValidationResultEnum.Valid && validationResult.ValidationResult != JWTValidationResultEnum.RefreshRequired))
+            if (validationResult.ValidatedToken == null)
                 return Task.FromResult(AuthenticateResult.Fail($"JWT {validationResult.ValidationResult}"));
 
             AuthenticationModel authenticationModel;
@@ -52,24 +49,8 @@ namespace RENBETIX.Extensions.Authentication.AuthenticationHandler
             if (authenticationModel == null)
                 return Task.FromResult(AuthenticateResult.Fail("JWT version not supported"));
 
-            var claims = new List<Claim>
-            {
-                new Claim(ClaimTypeConstants.JWTToken, validationResult.ValidatedToken.RawData),
-                new Claim(ClaimTypeConstants.JWTClaimAuthSessionToken, authenticationModel.AuthSessionToken),
-                new Claim(ClaimTypeConstants.AuthToken, authenticationModel.AuthToken),
-                new Claim(ClaimTypeConstants.MandantToken, authenticationModel.MandantToken),
-                new Claim(ClaimTypeConstants.MandantName, authenticationModel.MandantKurzname),
-                new Claim(ClaimTypeConstants.IdentityToken, authenticationModel.IdentityToken ?? string.Empty),
-                new Claim(ClaimTypeConstants.UserName, authenticationModel.UserName ?? string.Empty),
-                new Claim(ClaimTypeConstants.DeviceName, authenticationModel.DeviceName ?? string.Empty),
-                new Claim(ClaimTypeConstants.IsSysAdmin, authenticationModel.IsSysAdmin.ToString()),
-                new Claim(ClaimTypeConstants.AuthPrincipalType, authenticationModel.AuthPrincipalType.ToString()),
-                new Claim(ClaimTypes.Name, authenticationModel.UserName ?? authenticationModel.DeviceName ?? authenticationModel.IdentityToken ?? string.Empty)
-            };
-            var mandantId = _MandantResolveHandler.Resolve(authenticationModel.MandantToken);
-            if (mandantId.HasValue)
-                claims.Add(new Claim(ClaimTypeConstants.MandantId, mandantId.Value.ToString()));
-
+            // the policy IsScriptMATSystem reads the identity token
+            var claims = new[] { new Claim(ClaimTypeConstants.IdentityToken, authenticationModel.IdentityToken ?? string.Empty) };
             var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, Scheme.Name));
             return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme.Name)));
         }

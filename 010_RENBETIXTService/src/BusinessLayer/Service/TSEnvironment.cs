@@ -135,7 +135,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
         public void InitializeDbLogger() { DbLogger = this.DB; }
 
         /// <summary>Value of "key" in a parameter string "k1=v1; k2=v2;", "" when the key is absent (keys match ignoring case
-        /// unless ignoreCase is false: the scheduler writes "SubTaskID=", the sub-task handler reads "subTaskID").</summary>
+        /// unless ignoreCase is false).</summary>
         public static string GetKeyValue(string key, string paraString, bool ignoreCase = true)
         {
             foreach (KeyValuePair<string, string> kv in ParsePara(paraString))

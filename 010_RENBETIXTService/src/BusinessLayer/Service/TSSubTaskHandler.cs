@@ -129,7 +129,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
                     const int stInProgress = 2; //define from TSClient.dll
 
                     // entweder wird %SubTaskID=<int>% durch Aufruf von RecallTEFromDeviceRepeat erzeugt (bewirkt eine Vorsortierung)
-                    string repeatedSubTaskIDString = TSEnvironment.GetKeyValue("SubTaskID", jobpara);
+                    string repeatedSubTaskIDString = TSEnvironment.GetKeyValue("subTaskID", jobpara);
                     if (string.IsNullOrEmpty(repeatedSubTaskIDString))
                     {
                         repeatedSubTaskID = 0;

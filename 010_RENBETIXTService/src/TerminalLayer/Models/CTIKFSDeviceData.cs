@@ -28,7 +28,7 @@ namespace RENBETIX.TService.TerminalLayer.Models
         }
 
         /// <summary>
-        /// Setzt alle gültigen IdCards auf gültig (ohne Zeitprofile).
+        /// Setzt alle gültigen IdCards auf gültig (ohne Zeitprofile); where: optional ein CardCode.
         /// </summary>
         public override void SetIdCardsValidityNow(string where)
         {
@@ -36,6 +36,11 @@ namespace RENBETIX.TService.TerminalLayer.Models
             cmd.Parameters.Add("@DeviceID", SqlDbType.Int).Value = deviceID;
             cmd.CommandText = "UPDATE IDCardSetStates SET ValidityNow = 1 WHERE DeviceID = @DeviceID AND CardCode IN (SELECT CardCode FROM ("
                               + SqlValidIdCards(null, false) + ") AS validIdCards)";
+            if (!string.IsNullOrEmpty(where))
+            {
+                cmd.Parameters.Add("@CardCode", SqlDbType.NVarChar).Value = where;
+                cmd.CommandText += " AND (CardCode = @CardCode)";
+            }
             sysEnv.DB.ExecuteNonQuery(cmd);
         }
     }

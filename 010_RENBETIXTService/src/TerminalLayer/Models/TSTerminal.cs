@@ -2384,7 +2384,7 @@ namespace RENBETIX.TService.TerminalLayer.Models
                 TerminalLicence.LicenceFilePath = _SysEnv.licenceDirPath;
                 // The licence file is always looked up in a bin folder; the suffix is added unless
                 // the configured path already contains \bin.
-                if (!TerminalLicence.LicenceFilePath.Contains(Path.DirectorySeparatorChar + "bin"))
+                if (!TerminalLicence.LicenceFilePath.Contains(@"\bin"))
                 {
                     TerminalLicence.LicenceFilePath += @"\bin";
                 }

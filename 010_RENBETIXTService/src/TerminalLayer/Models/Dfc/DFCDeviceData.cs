@@ -121,9 +121,8 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
         public override ArrayList BuildHardwareDefSubTasks(string jobPara, int priority)
         {
             ArrayList al = new ArrayList();
-            string actionSet = TSEnvironment.GetKeyValue("SetHardwareDefToDeviceActions", jobPara);
-            if (actionSet.Equals("")) actionSet = TSEnvironment.GetKeyValue("ActionSet", jobPara);
-            int.TryParse(actionSet, out int actions);
+            TSEnvironment.TryParseDeviceActionToSetHardwareDefToDeviceActions(jobPara, out var acts);
+            int actions = (int)acts;
             int deviceAction = actions & (int)(TSSttdActions.DoReset | TSSttdActions.SendHWMakeDef | TSSttdActions.SendTime);
             if (deviceAction != 0)
             {
