@@ -73,6 +73,16 @@ namespace Terminals.Tests
                 Sql("INSERT INTO EnteredAreaZonesEntrances (EntranceID, AreaZoneID) VALUES (@id, 1)", ("@id", id));
                 if (id <= 3) Directory.CreateDirectory(Path.Combine(State, (21000 + id).ToString()));
             }
+            // the DFC reader on RS485 address 05; the DFC Reader, Action and Event structures (all fields Integra = 1)
+            Sql("UPDATE CardReaders SET ConnectionType=4, SubDeviceAdress='05' WHERE DeviceID=31");
+            var structures = new[] { ("Reader", "Id Zm Tm RefLocation RefAction PinGeneral"), ("Action", "Id RefReader PortOut Elapse RefTime"), ("Event", "RefReader RefAction RefTime PortIn") };
+            for (int s = 0; s < structures.Length; s++)
+            {
+                Sql("INSERT INTO Structures (StructureID, StructureName) VALUES (@s, @n)", ("@s", s + 2), ("@n", structures[s].Item1));
+                string[] fields = structures[s].Item2.Split(' ');
+                for (int f = 0; f < fields.Length; f++)
+                    Sql("INSERT INTO StructureFields (StructureID, FieldPos, FieldType, FieldName, FieldLen) VALUES (@s, @p, 1, @n, 5)", ("@s", s + 2), ("@p", f), ("@n", fields[f]));
+            }
             Sql("INSERT INTO AreaTimes (AccessProfileID, AreaZoneID, TimeZoneID) VALUES (1, 1, 1)");
             Sql("INSERT INTO IDCards (CardCode, EnabledTGroups, PIN, AccessProfile) VALUES ('00A1B2', 1, '1234', 1)");
             Sql("INSERT INTO SelectLists (SelectListID, ListType, Name) VALUES (1, 0, 'FGSelectList')");
@@ -170,6 +180,14 @@ namespace Terminals.Tests
             Assert.Equal(101, State(job));
             Assert.Equal(0, DeviceHosts.Sql("SELECT SubTasksFailed FROM CurrentJobs WHERE CurrentJobID=@j", ("@j", job)));
             if (file != null) Assert.Contains(sent, Terminal(id, file));
+            if (id == DFC)  // the DFC terminal's reader list (itself and its RS485 reader) and its entrance's action, from the Structures rows
+            {
+                string log = string.Concat(Directory.GetFiles(Path.Combine(DeviceHosts.State, "log"), "TService.log*").Select(f =>
+                    new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd()));
+                Assert.Contains("Readertabelle generiert. Datensätze=2", log);
+                Assert.Contains("Actions erzeugt. Anzahl=1", log);
+                Assert.DoesNotContain("Fehler beim bereitstellen notwendiger Daten.", log);
+            }
         }
 
         [Theory]

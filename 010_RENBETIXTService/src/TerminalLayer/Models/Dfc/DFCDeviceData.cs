@@ -1,5 +1,6 @@
 // Database data of a DFC (MasterIV) terminal for its datagrammer: the terminal, the hardware below it
 // (readers, doors), its entrances with their area times, holidays and time-zone intervals.
+using System;
 using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
@@ -24,32 +25,37 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
         public override void BuildDeviceData()
         {
             deviceDataSet.Clear();
-            string id = DeviceID.ToString();
-            string childs = "(SELECT DeviceId FROM Hardware WHERE Parent = " + id
-                + " UNION SELECT h2.DeviceId FROM Hardware h1, Hardware h2 WHERE h1.Parent = " + id + " AND h2.Parent = h1.DeviceId)";
+            const string childs = "(SELECT DeviceId FROM Hardware WHERE Parent = @DeviceID"
+                + " UNION SELECT h2.DeviceId FROM Hardware h1, Hardware h2 WHERE h1.Parent = @DeviceID AND h2.Parent = h1.DeviceId)";
 
-            sysEnv.DB.Fill(deviceDataSet, "Terminals",
-                "SELECT t.*, h.DeviceBaseType, h.Parent FROM Terminals t, Hardware h WHERE t.DeviceID = h.DeviceId AND t.DeviceID = " + id);
-            sysEnv.DB.Fill(deviceDataSet, "DeviceChilds",
-                "SELECT DeviceId, Parent, DeviceBaseType, DeviceType, Description FROM Hardware WHERE DeviceId IN " + childs);
-            sysEnv.DB.Fill(deviceDataSet, "Doors", "SELECT * FROM Doors WHERE DeviceId IN " + childs);
-            sysEnv.DB.Fill(deviceDataSet, "CardReaders", "SELECT * FROM CardReaders WHERE DeviceId IN " + childs);
-            sysEnv.DB.Fill(deviceDataSet, "Entrances",
+            Fill(deviceDataSet, "Terminals",
+                "SELECT t.*, h.DeviceBaseType, h.Parent FROM Terminals t, Hardware h WHERE t.DeviceID = h.DeviceId AND t.DeviceID = @DeviceID");
+            // the terminal itself (ParLevel 0), the hardware below it (1) and below that (2)
+            Fill(deviceDataSet, "DeviceChilds",
+                "SELECT DeviceId, Parent, DeviceBaseType, DeviceType, Description, 0 AS ParLevel FROM Hardware WHERE DeviceId = @DeviceID"
+                + " UNION SELECT DeviceId, Parent, DeviceBaseType, DeviceType, Description, 1 FROM Hardware WHERE Parent = @DeviceID"
+                + " UNION SELECT h2.DeviceId, h2.Parent, h2.DeviceBaseType, h2.DeviceType, h2.Description, 2 FROM Hardware h1, Hardware h2"
+                + " WHERE h1.Parent = @DeviceID AND h2.Parent = h1.DeviceId");
+            Fill(deviceDataSet, "Doors", "SELECT * FROM Doors WHERE DeviceId IN " + childs);
+            Fill(deviceDataSet, "CardReaders", "SELECT * FROM CardReaders WHERE DeviceId IN " + childs);
+            Fill(deviceDataSet, "Entrances",
                 "SELECT e.*, e.EntranceId AS RefLocation FROM Entrances e WHERE e.CardReader IN " + childs + " OR e.Door IN " + childs);
-            sysEnv.DB.Fill(deviceDataSet, "ParentEntrances",
+            Fill(deviceDataSet, "ParentEntrances",
                 "SELECT e.EntranceId, e.Door AS DoorId, e.CardReader AS ReaderId, ISNULL(e.LockCode, 0) AS Pin, "
                 + " hd.Parent AS DoorParent, hd.DeviceType AS DoorType, do.ConnectionType AS DoorConnType, do.SubDeviceAdress AS DoorAdress, "
-                + " hr.Parent AS ReaderParent, cr.ReaderType, hr.DeviceBaseType AS ReaderBaseType, cr.ConnectionType AS ReaderConnType, cr.SubDeviceAdress AS ReaderAdress "
+                + " do.ConnectionNo AS DoorNo, do.UnblockingTime, do.UnLockingTimeZone, "
+                + " hr.Parent AS ReaderParent, cr.ReaderType, hr.DeviceBaseType AS ReaderBaseType, cr.ConnectionType AS ReaderConnType, cr.SubDeviceAdress AS ReaderAdress, "
+                + " cr.ConnectionNo AS ReaderNo, NULL AS ReaderTimeZone "
                 + " FROM Entrances e, Hardware hd, Doors do, Hardware hr, CardReaders cr "
                 + " WHERE hd.DeviceId = e.Door AND do.DeviceId = e.Door AND hr.DeviceId = e.CardReader AND cr.DeviceId = e.CardReader "
                 + " AND (e.CardReader IN " + childs + " OR e.Door IN " + childs + ")");
-            sysEnv.DB.Fill(deviceDataSet, "DeviceChildsDoorsNoEntrance",
+            Fill(deviceDataSet, "DeviceChildsDoorsNoEntrance",
                 "SELECT h.DeviceId, h.Parent, h.DeviceBaseType FROM Hardware h, Doors do WHERE h.DeviceId = do.DeviceId AND h.DeviceId IN " + childs
                 + " AND h.DeviceId NOT IN (SELECT Door FROM Entrances)");
-            sysEnv.DB.Fill(deviceDataSet, "DeviceChildsCardReadersNoEntrance",
+            Fill(deviceDataSet, "DeviceChildsCardReadersNoEntrance",
                 "SELECT h.DeviceId, h.Parent, h.DeviceBaseType FROM Hardware h, CardReaders cr WHERE h.DeviceId = cr.DeviceId AND h.DeviceId IN " + childs
                 + " AND h.DeviceId NOT IN (SELECT CardReader FROM Entrances)");
-            sysEnv.DB.Fill(deviceDataSet, "AreaEntrances",
+            Fill(deviceDataSet, "AreaEntrances",
                 "SELECT DISTINCT at.AccessProfileId, ea.EntranceId, at.TimeZoneId, "
                 + " CASE WHEN ISNULL(at.IdentMode, 0) = 0 THEN 0 ELSE 1 END AS PinEnabled, at.TimeZoneId AS TimeZoneIdNoPin "
                 + " FROM AreaTimes at, EnteredAreaZonesEntrances ea, Entrances e "
@@ -60,10 +66,46 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
         public override void BuildHolidayProfile()
         {
             if (deviceDataSet.Tables.Contains("Holidays")) deviceDataSet.Tables["Holidays"].Clear();
-            sysEnv.DB.Fill(deviceDataSet, "Holidays",
+            Fill(deviceDataSet, "Holidays",
                 "SELECT h.HolidayDate, h.Daytype FROM Holidays h, CalendarHoliday ch, Terminals t "
-                + " WHERE ch.HolidayId = h.HolidayId AND ch.CalendarId = t.CalendarId AND t.DeviceID = " + DeviceID.ToString()
+                + " WHERE ch.HolidayId = h.HolidayId AND ch.CalendarId = t.CalendarId AND t.DeviceID = @DeviceID"
                 + " ORDER BY h.HolidayDate");
+        }
+
+        /// <summary>A DFC list or record structure (Structures/StructureFields: this terminal's own, else the one of all terminals), fields by FieldPos; null if there is none.</summary>
+        public override object GetStructureObject(string structName)
+        {
+            var fields = new DataSet();
+            Fill(fields, "StructureFields",
+                "SELECT f.FieldPos, f.FieldType, f.FieldName, ISNULL(f.FieldLen, -1) AS FieldLen FROM StructureFields f WHERE f.StructureID ="
+                + " (SELECT TOP(1) s.StructureID FROM Structures s WHERE s.StructureName = @StructName AND (s.DeviceID = @DeviceID OR s.DeviceID IS NULL)"
+                + " ORDER BY s.DeviceID DESC) ORDER BY f.FieldPos", ("@StructName", structName));
+            DataTable t = fields.Tables["StructureFields"];
+            if (t.Rows.Count == 0) return null;
+
+            ListStruct list = new ListStruct { ListName = structName };
+            foreach (DataRow r in t.Rows)
+            {
+                var f = new FieldStruct
+                {
+                    FieldPos = Convert.ToInt32(r["FieldPos"]), FieldType = Convert.ToInt32(r["FieldType"]),
+                    FieldName = r["FieldName"].ToString().Trim(), FieldLen = Convert.ToInt32(r["FieldLen"])
+                };
+                list.ListFields.Add(f.FieldPos, f);
+            }
+            return list;
+        }
+
+        /// <summary>Fills a table of the data set with a query that takes this terminal as @DeviceID.</summary>
+        private void Fill(DataSet ds, string table, string sql, params (string name, string value)[] para)
+        {
+            using (var conn = new SqlConnection(TSEnvironment.DataStorageConnectionString))
+            using (var da = new SqlDataAdapter(sql, conn))
+            {
+                da.SelectCommand.Parameters.Add("@DeviceID", SqlDbType.Int).Value = deviceID;
+                foreach (var (name, value) in para) da.SelectCommand.Parameters.Add(name, SqlDbType.VarChar, 16).Value = value;
+                da.Fill(ds, table);
+            }
         }
 
         /// <summary>DFCStructureNames.Time: the time-zone intervals, in a table named after the structure.</summary>
