@@ -486,6 +486,7 @@ namespace RENBETIX.TService
 
       // Cleanup temporary databasetable for hosttransfer logs
       sysEnv.DB.CleanUpDatabase("TE", sysEnv.teKeepDays);
+      sysEnv.DB.CleanUpDatabase("LOG", sysEnv.logDBKeepDays);
 
       sysEnv.DB.SetMachineName();
     }

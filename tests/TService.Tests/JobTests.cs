@@ -185,8 +185,16 @@ public class JobTests
                   "INSERT INTO SubTasksNowToDo (CurrentJobID, Job, JobPara, Priority, TimeOut, DeviceID, JobState, RequestTime, TrialNo) VALUES (7001, 'ParseTE', 'DeviceID=70;', 99, 60, 70, -1, DATEADD(dd, -3, GETDATE()), 1)");
         Assert.True(Wait("SELECT CASE WHEN (SELECT COUNT(*) FROM CurrentJobs WHERE CurrentJobID=7000) + (SELECT COUNT(*) FROM SubTasksNowToDo WHERE CurrentJobID=7001) = 0 THEN 1 ELSE 0 END"));
         _F.Scalar("INSERT INTO TE (CardCode, TEventTime, TEventType, DeviceID, TEGetTime, TEStorageState) VALUES ('7001', GETDATE(), 1, 70, DATEADD(dd, -400, GETDATE()), 3)");
-        ((RENBETIX.TService.BusinessLayer.Service.TSEnvironment)Field("sysEnv")).DB.CleanUpDatabase("TE", 365);   // the start's TE housekeeping
+        var sysEnv = (RENBETIX.TService.BusinessLayer.Service.TSEnvironment)Field("sysEnv");
+        sysEnv.DB.CleanUpDatabase("TE", sysEnv.teKeepDays);   // the start's TE housekeeping
         Assert.Equal(0, N("SELECT COUNT(*) FROM TE WHERE DeviceID=70"));
+        // the start's Log housekeeping ran; it cleans up only a Log of more than 1000 rows
+        Assert.Equal(1, N("SELECT COUNT(*) FROM Log WHERE Details LIKE 'In Tabelle Log % Sätze gelöscht.'"));
+        _F.Scalar("INSERT INTO Log (Time, Message, Method) VALUES (DATEADD(dd, -400, GETDATE()), 'old row', 'Test'); " +
+                  "INSERT INTO Log (Message, Method) VALUES ('new row', 'Test')" + new StringBuilder().Insert(0, ", ('filler', 'Test')", 1000));
+        sysEnv.DB.CleanUpDatabase("LOG", sysEnv.logDBKeepDays);
+        Assert.Equal(0, N("SELECT COUNT(*) FROM Log WHERE Message='old row'"));
+        Assert.Equal(1, N("SELECT COUNT(*) FROM Log WHERE Message='new row'"));
     }
 
     [Fact]
