@@ -81,15 +81,20 @@ namespace TS.SecurityHelperLib
         private static CspParameters CreateCspParameters(string containerName)
         {
             if (string.IsNullOrWhiteSpace(containerName)) throw new ArgumentNullException(nameof(containerName));
-            // WORLD SID = Jeder darf auf key zugreifen
-            SecurityIdentifier worldIdentifier = new SecurityIdentifier(
-                                             WellKnownSidType.WorldSid, null);
-            CryptoKeyAccessRule rule = new CryptoKeyAccessRule(worldIdentifier,
+            // Eigentuemer (Benutzer, der den key anlegt), Administratoren und SYSTEM duerfen auf key zugreifen
+            SecurityIdentifier ownerRightsIdentifier = new SecurityIdentifier("S-1-3-4"); // OWNER RIGHTS
+            CryptoKeyAccessRule rule = new CryptoKeyAccessRule(ownerRightsIdentifier,
                                                     CryptoKeyRights.FullControl,
                                                     AccessControlType.Allow);
 
             CryptoKeySecurity security = new CryptoKeySecurity();
             security.SetAccessRule(rule);
+            security.AddAccessRule(new CryptoKeyAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+                                                    CryptoKeyRights.FullControl,
+                                                    AccessControlType.Allow));
+            security.AddAccessRule(new CryptoKeyAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+                                                    CryptoKeyRights.FullControl,
+                                                    AccessControlType.Allow));
 
             CspParameters cspParams = new CspParameters
             {
