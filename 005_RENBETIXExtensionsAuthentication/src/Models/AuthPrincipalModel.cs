@@ -88,6 +88,10 @@ namespace RENBETIX.Extensions.Authentication.Abstracts.Models
 
                 this.Identity = new GenericIdentity(deviceName);
             }
+            else
+            {
+                this.Identity = new GenericIdentity(userName ?? deviceName ?? String.Empty);
+            }
 
             if(mandantAblaufDatum == DateTime.MinValue)
             {
