@@ -176,6 +176,7 @@ namespace RENBETIX.Extensions.Authentication.Handlers
             var publicKeyXmlString = _PublicSigningKeyGetHandler.GetSigningKey();
             if (string.IsNullOrWhiteSpace(publicKeyXmlString)) { throw new ArgumentNullException(nameof(publicKeyXmlString)); }
 
+            _RsaCryptoServiceProvider?.Dispose();
             _RsaCryptoServiceProvider = new RSACryptoServiceProvider();
             // The key arrives as RSA XML key text; malformed text throws here and leaves the
             // parameters null, so the next call retries.
