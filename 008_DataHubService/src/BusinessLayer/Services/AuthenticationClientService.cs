@@ -64,7 +64,7 @@ namespace DataHub.Service.BusinessLayer.Services
             else
             {
                 _logger.LogDebug($"Authentification disabled.");
-                return false;
+                return true;
             }
 
 
