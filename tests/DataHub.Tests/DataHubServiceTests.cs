@@ -116,9 +116,9 @@ namespace DataHub.Tests
         }
 
         [Fact]
-        public async Task V2_SendEventsWithoutMandant_IsBadRequest()
+        public async Task V2_SendEventsWithoutMandant_IsAccepted()
         {
-            await Post("DataHubV2/SendEvents", new { FromIdentityToken = "a", EventType = "T", EventData = new object[0] }, HttpStatusCode.BadRequest);
+            await Post("DataHubV2/SendEvents", new { FromIdentityToken = "a", EventType = "T", EventData = new object[0] });
         }
 
         [Fact]

@@ -83,7 +83,7 @@ public class DataHubService : IDataHubService
     {
         if (string.IsNullOrEmpty(fromIdentityToken)) throw new ArgumentNullException(nameof(fromIdentityToken));
         if (string.IsNullOrEmpty(eventType)) throw new ArgumentNullException(nameof(eventType));
-        if (string.IsNullOrEmpty(mandantToken)) throw new ArgumentNullException(nameof(mandantToken));
+        if (string.IsNullOrEmpty(mandantToken)) mandantToken = null;
         if (eventData == null) throw new ArgumentNullException(nameof(eventData));
 
         // All entries of one call share a single Sended value, so a batch is always read back
