@@ -50,6 +50,7 @@ namespace IdentityManagement.Client
                 throw new ArgumentNullException(nameof(authenticationToken));
             }
 
+            httpClient.DefaultRequestHeaders.Remove("authToken");
             httpClient.DefaultRequestHeaders.Add("authToken", authenticationToken);
             _Client = new ServiceApiClient(httpClient)
             {
