@@ -32,7 +32,7 @@ namespace IdentityManagement.Client
                 throw new ArgumentNullException(nameof(serviceProvider));
             }
 
-            serviceProvider.CustomizeHttpClient<ServiceClient, IIdentityManagementHttpClientBuilder>(httpClient);
+            serviceProvider.CustomizeHttpClient<SecurityroleDefinitionClient, IIdentityManagementHttpClientBuilder>(httpClient);
             _Client = new SecurityroleDefinitionApiClient(httpClient)
             {
                 BaseUrl = httpClient.BaseAddress.ToString()

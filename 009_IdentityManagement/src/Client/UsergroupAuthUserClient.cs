@@ -31,7 +31,7 @@ namespace IdentityManagement.Client
                 throw new ArgumentNullException(nameof(serviceProvider));
             }
 
-            serviceProvider.CustomizeHttpClient<UsergroupClient, IIdentityManagementHttpClientBuilder>(httpClient);
+            serviceProvider.CustomizeHttpClient<UsergroupAuthUserClient, IIdentityManagementHttpClientBuilder>(httpClient);
             _Client = new UsergroupAuthUserApiClient(httpClient)
             {
                 BaseUrl = httpClient.BaseAddress.ToString()
