@@ -161,12 +161,15 @@ namespace RENBETIX.TService.BusinessLayer.Service
                 {
                     var bytes = new Byte[_Connection.ReceiveBufferSize];
                     var data = new System.Text.StringBuilder();
+                    var decoder = System.Text.Encoding.UTF8.GetDecoder();
+                    var chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(bytes.Length)];
                     int numBytesRead = 0;
                     do
                     {
                         numBytesRead = networkStream.Read(bytes, 0, _Connection.ReceiveBufferSize);
-                        data.AppendFormat("{0}", System.Text.Encoding.UTF8.GetString(bytes, 0, numBytesRead));
-                    } while (networkStream.DataAvailable);
+                        int numChars = decoder.GetChars(bytes, 0, numBytesRead, chars, 0);
+                        data.Append(chars, 0, numChars);
+                    } while (numBytesRead > 0 && (networkStream.DataAvailable || !IsCompleteXml(data.ToString())));
 
                     string requestXMLstring = data.ToString();
                     _SysEnv.DB.LogEvent(TSLogCategories.Debug | TSLogCategories.AppReq, TSEnvironment.ResMgr.GetString("sAppRequest"),
@@ -337,6 +340,19 @@ namespace RENBETIX.TService.BusinessLayer.Service
         private long GetNewAppReqID()
         {
             return _SysEnv.nextLongID;
+        }
+
+        private static bool IsCompleteXml(string xml)
+        {
+            try
+            {
+                new System.Xml.XmlDocument().LoadXml(xml.TrimStart('\uFEFF'));
+                return true;
+            }
+            catch (System.Xml.XmlException)
+            {
+                return false;
+            }
         }
 
 
@@ -756,8 +772,14 @@ namespace RENBETIX.TService.BusinessLayer.Service
             else
             {
                 long currentJobID = 0;
-                _CurrentJobMaker.InsertCurrentJob(_AppReqID, appReq.TSAppReqCmd.ToString(), appReq.TSAppReqPara, appReq.TSAppReqPriority, 7200, DateTime.Now, 1,
-                out currentJobID);
+                if (_CurrentJobMaker.InsertCurrentJob(_AppReqID, appReq.TSAppReqCmd.ToString(), appReq.TSAppReqPara, appReq.TSAppReqPriority, 7200, DateTime.Now, 1,
+                out currentJobID) < 1)
+                {
+                    _Response.TSResponseType = TSResponseTypes.Error;
+                    _Response.TSAppReqState = TSAppReqStates.Failed;
+                    _Response.TSResponseError = "Job konnte nicht erzeugt werden.";
+                    return;
+                }
 
                 _SysEnv.DB.LogEvent(TSLogCategories.Development | TSLogCategories.AppReq, TSEnvironment.ResMgr.GetString("sDebug"), "vor MakeSubTasks ");
                 int numCreated = _SubTaskMaker.MakeSubTasksNowToDo(currentJobID);
