@@ -131,6 +131,10 @@ namespace RENBETIX.TService.BusinessLayer.Service
             {
                 lock (lockvar)
                 {
+                    if (this.disposed)
+                    {
+                        return;
+                    }
                     try
                     {
                         this.logCounter = (this.logCounter + 1) % 10;
