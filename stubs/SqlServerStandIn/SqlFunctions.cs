@@ -1,7 +1,8 @@
 // Stand-in for Microsoft SQL Server: T-SQL scalar functions and value conversions registered on the SQLite connection
-// (DATEADD, DATEDIFF, DATEPART, CONVERT with styles, CAST, POWER with integer semantics, CHARINDEX, TSQL collation).
+// (DATEADD, DATEDIFF, DATEPART, CONVERT with styles, CAST, POWER with integer semantics, CHARINDEX, LIKE with [...] / [^...] character classes, TSQL collation).
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn
@@ -122,8 +123,25 @@ namespace SqlServerStandIn
             return Math.Pow(Convert.ToDouble(b, Inv), Convert.ToDouble(e, Inv));
         }
 
+        /// <summary>T-SQL LIKE (SQLite calls like(pattern, value)): % and _ wildcards and [...] / [^...] character classes, case-insensitive.</summary>
+        public static object Like(string pattern, string value)
+        {
+            if (pattern == null || value == null) return null;
+            var re = new StringBuilder("^");
+            for (int i = 0; i < pattern.Length; i++)
+            {
+                int close = pattern[i] == '[' ? pattern.IndexOf(']', i + 1) : -1;
+                if (pattern[i] == '%') re.Append(".*");
+                else if (pattern[i] == '_') re.Append('.');
+                else if (close > i + 1) { re.Append('[').Append(pattern, i + 1, close - i - 1).Append(']'); i = close; }
+                else re.Append(Regex.Escape(pattern[i].ToString()));
+            }
+            return Regex.IsMatch(value, re.Append('$').ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline) ? 1L : 0L;
+        }
+
         public static void Register(SqliteConnection c)
         {
+            c.CreateFunction<string, string, object>("like", Like, true);
             c.CreateCollation("TSQL", (a, b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
             c.CreateFunction<object, object, object, object>("tsql_dateadd", DateAdd, true);
             c.CreateFunction<object, object, object>("tsql_convert", (t, v) => Convert_(t, v, null), true);

@@ -141,6 +141,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
                             repeatedSubTaskID = 0;
                         }
                     }
+                    SQLCommand.Dispose();
                     SQLCommand = sysEnv.DB.CreateSqlCommand();
                     SQLCommand.CommandType = CommandType.Text;
                     SQLCommand.Parameters.Add("@JobState", SqlDbType.Int).Value = stInProgress;
@@ -461,7 +462,8 @@ namespace RENBETIX.TService.BusinessLayer.Service
 						if (repeatedSubTaskID != 0)
 						{
 							SQLCommand.CommandText += "DELETE SubTasksNowToDo ";
-							SQLCommand.CommandText += " WHERE jobPara LIKE '%SubTaskID=" + repeatedSubTaskID.ToString("#") + "%';";
+							SQLCommand.CommandText += " WHERE (jobPara LIKE '%SubTaskID=" + repeatedSubTaskID.ToString("#") + "[^0-9]%'";
+							SQLCommand.CommandText += "    OR RTRIM(jobPara) LIKE '%SubTaskID=" + repeatedSubTaskID.ToString("#") + "');";
 						}
                         noOfSubTasks = sysEnv.DB.ExecuteNonQuery(SQLCommand);
                         x2 = PerfCounter.ElapsedMilliseconds;
@@ -655,6 +657,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
 				lastWaitDuration++;
 				sysEnv.DB.LogEvent(TSLogCategories.Development | TSLogCategories.Subtask, TSEnvironment.ResMgr.GetString("sDebug"), "Kein Subtask vorhanden.");
 			}
+			SQLCommand.Dispose();
 		}
 
 		private void InitTerminalObject(int deviceID)
@@ -748,7 +751,8 @@ namespace RENBETIX.TService.BusinessLayer.Service
 			{
 				string sql = "SELECT * FROM dbo.CurrentJobs ";
 				sql += " WHERE job LIKE '"+TSAppReqCmds.GetTEFromDevice.ToString()+"%'";
-				sql += "   AND jobpara LIKE 'DeviceID=" + _Terminal.DeviceID.ToString() + "%'";
+				sql += "   AND (jobpara LIKE 'DeviceID=" + _Terminal.DeviceID.ToString() + "[^0-9]%'";
+				sql += "    OR RTRIM(jobpara) = 'DeviceID=" + _Terminal.DeviceID.ToString() + "')";
 				sql += "   AND (JobState = " + 0.ToString();
 				sql += "    OR JobState = " + 1.ToString();
 				sql += "    OR JobState = " + 2.ToString();//in Bearbeitung
