@@ -136,6 +136,9 @@ namespace RENBETIX.TService.BusinessLayer.Service
                         _SysEnv.DB.LogEvent(TSLogCategories.Exception | TSLogCategories.Jobs,
                                             TSEnvironment.ResMgr.GetString("sException"),
                                             ex.ToString());
+                        devices     = new ArrayList();
+                        anzsubtasks = 0;
+                        isEnded     = true;
                     }
 
 
