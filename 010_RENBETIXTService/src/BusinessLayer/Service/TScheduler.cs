@@ -211,7 +211,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
                     if (startTime.Ticks > 0L)
                     {
                         sysEnv.DB.LogEvent(TSLogCategories.Debug | TSLogCategories.Jobs, TSEnvironment.ResMgr.GetString("sDebug"), "SchedulerJob=" + row["Job"].ToString().Trim() + "; Startzeit=" + startTime.ToString(), 0, null, TSEnvironment.ResMgr.GetString("sRequested"), 0L);
-                        inserted += jobMaker.Insert(schedulerJobID, job, jobPara, priority, timeOut, startTime);
+                        inserted = jobMaker.Insert(schedulerJobID, job, jobPara, priority, timeOut, startTime);
                         if (inserted > 0)
                         {
                             sysEnv.DB.LogEvent(TSLogCategories.Debug | TSLogCategories.Jobs, TSEnvironment.ResMgr.GetString("sCurrentJob"), "Job=" + job + "; JobPara=" + jobPara + "; SchedulerJobID=" + schedulerJobID.ToString() + "; Priority=" + priority.ToString(), 0, null, TSEnvironment.ResMgr.GetString("sSetRequested"), 0L);
@@ -487,7 +487,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
             {
                 string sql;
                 int fillResult = -1;
-                sql = "SELECT * FROM dbo.CurrentJobs  WHERE ReqID = " + schedulerJobID.ToString().Trim() + "  AND Progresspercent < 100  AND Endtime IS NULL   AND RequestTime BETWEEN '" + execStart.ToString() + "' AND '" + execLatest.ToString() + "';";
+                sql = "SELECT * FROM dbo.CurrentJobs  WHERE ReqID = " + schedulerJobID.ToString().Trim() + "  AND Progresspercent < 100  AND Endtime IS NULL   AND RequestTime BETWEEN '" + execStart.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "' AND '" + execLatest.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "';";
                 DataSet currentJobs = new DataSet();
                 fillResult = sysEnv.DB.Fill(currentJobs, "CurrentJobs", sql);
                 if (fillResult > 0)
