@@ -518,7 +518,8 @@ namespace RENBETIX.TService.BusinessLayer.Service
             entry = _TerminalStatesRepository.Add(entry);
 
             newTerminalStateModel = TerminalStateEntryToTerminalStateModel(entry);
-            TSEnvironment.DbLogger.LogEvent(TSLogCategories.Debug | TSLogCategories.Businesslayer, TSEnvironment.ResMgr.GetString("sDebug"), string.Format("TerminalState für DeviceId '{0}' hinzugefügt.", newTerminalStateModel.DeviceId), newTerminalStateModel.DeviceId);
+            if (newTerminalStateModel != null)
+                TSEnvironment.DbLogger.LogEvent(TSLogCategories.Debug | TSLogCategories.Businesslayer, TSEnvironment.ResMgr.GetString("sDebug"), string.Format("TerminalState für DeviceId '{0}' hinzugefügt.", newTerminalStateModel.DeviceId), newTerminalStateModel.DeviceId);
             return newTerminalStateModel;
         }
         #endregion
