@@ -229,6 +229,8 @@ namespace TerminalAdapters.Tests
         {
             var (karo, karoIdentity) = AddTerminal(TSDeviceTypes.RENBETIXKaro);
             var (reader, readerIdentity) = AddTerminal(TSDeviceTypes.CTITC2);
+            Sql("INSERT INTO TimeZones (TimeZoneID) VALUES (@tz); INSERT INTO TimeZoneIntervals (TimeIntervalID, TimeZoneID, TimeFrom, TimeTo, DayList) VALUES (@tz, @tz, '16:00', '18:00', 62); " +
+                "UPDATE Terminals SET GoKeyDefaultTimeZone = @tz WHERE DeviceID = @tz", ("@tz", karo));
 
             Assert.Equal((int)TSAppReqStates.Ready, RunJob("SetHardwareDefToDevice", $"DeviceID={karo},{reader}; SetHardwareDefToDeviceActions=1;"));
             Assert.Single(MessagesTo(karoIdentity, "TerminalModel"));
@@ -236,6 +238,7 @@ namespace TerminalAdapters.Tests
             Assert.True((bool)zeProfil["IsSigned"]);
             var verified = RENBETIX.Extensions.Signing.RSA.Services.RSASigningService.VerifyBuffer(TS.SecurityHelperLib.SecurityHelper.GetPublicTServiceRSAKey(), Convert.FromBase64String((string)zeProfil["Dokument"]));
             Assert.True(verified.Status);
+            Assert.Matches("<Automatikmodus>Gehen</Automatikmodus>\\s*<ZeitVon>16:00", Encoding.UTF8.GetString(verified.BufferSign));
             Assert.Single(MessagesTo(readerIdentity, "BerechtigungsprofilModel"));
         }
 

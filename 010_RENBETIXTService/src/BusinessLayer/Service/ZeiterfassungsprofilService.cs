@@ -1279,13 +1279,14 @@ namespace RENBETIX.TService.BusinessLayer.Service
 						if (buchungValuesCountForMapping >= 2)
 						{
 							startRowIndex++;
-							buchungValuesCountForMapping = 1;
+							buchungValuesCountForMapping = 0;
 						}
 
 						buchungValuesCountForMapping++;
 					}
 
-					startRowIndex++;
+					if (buchungValuesCountForMapping > 1)
+						startRowIndex++;
 				}
 			}
 
@@ -1580,7 +1581,7 @@ namespace RENBETIX.TService.BusinessLayer.Service
 			if(terminalModel.RefIdGoKeyDefaultTimeZone.HasValue)
 			{
 				// Hole die Zeitzone 
-				var zEAutomatikmodusModels = CreateZEAutomatikmodusListForTimezoneId(terminalModel.RefIdGoKeyDefaultTimeZone.Value, ZEAutomatikmodusEnum.Kommen, BuchungModelMappingHelper.DefaultBuchungaktionNameGehen);
+				var zEAutomatikmodusModels = CreateZEAutomatikmodusListForTimezoneId(terminalModel.RefIdGoKeyDefaultTimeZone.Value, ZEAutomatikmodusEnum.Gehen, BuchungModelMappingHelper.DefaultBuchungaktionNameGehen);
 				if(zEAutomatikmodusModels != null)
 					zEAutomatikmodusList.AddRange(zEAutomatikmodusModels);
 			}
