@@ -79,7 +79,7 @@ namespace RENBETIX.TService.ComponentDataHub.Helpers
 
             BuchungModel buchungModel = new BuchungModel()
             {
-                Zeitstempel = zeitstempel.DateTime.ToUniversalTime(),
+                Zeitstempel = zeitstempel.UtcDateTime,
                 ZeitstempelDTO = zeitstempel,
                 IdentmediumToken = identmediumToken,
                 Version = 2,
