@@ -215,7 +215,14 @@ namespace RENBETIX.TService.ComponentDataHub.Services
                 {
                     foreach (var dataHubConnectionModel in _ActiveConnections)
                     {
-                        SendTerminalEventsToDataHub(cancellationToken, dataHubConnectionModel);
+                        try
+                        {
+                            SendTerminalEventsToDataHub(cancellationToken, dataHubConnectionModel);
+                        }
+                        catch (Exception ex)
+                        {
+                            TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Businesslayer, _LogMessage, $"{nameof(SendTerminalEvents)}: {ex}");
+                        }
                     }
                 }
                 finally
@@ -248,7 +255,14 @@ namespace RENBETIX.TService.ComponentDataHub.Services
                 {
                     foreach (var dataHubConnectionModel in _ActiveConnections)
                     {
-                        SendHeartbeatModelToDataHub(cancellationToken, dataHubConnectionModel);
+                        try
+                        {
+                            SendHeartbeatModelToDataHub(cancellationToken, dataHubConnectionModel);
+                        }
+                        catch (Exception ex)
+                        {
+                            TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Businesslayer, _LogMessage, $"{nameof(SendHeartbeat)}: {ex}");
+                        }
                     }
 
                     TSEnvironment.DbLogger.LogEvent(TSLogCategories.Debug | TSLogCategories.Businesslayer, _LogMessage, $"SendHeartbeat ActiveConnections '{_ActiveConnections.Count}' _LastSendTerminalHeartbeat '{_LastSendTerminalHeartbeat}'");
