@@ -185,7 +185,7 @@ namespace RENBETIX.TService.Configuration
 
                 cfg.CreateMap<BusinessLayer.Interface.TerminalAuthenticationModel, PersistenceLayer.Interface.TerminalAuthenticationEntry>();
                 cfg.CreateMap<PersistenceLayer.Interface.TerminalAuthenticationEntry, BusinessLayer.Interface.TerminalAuthenticationModel>()
-                    .ForMember(dest => dest.RefDeviceType, opts => opts.MapFrom(src => (TSDeviceTypes)Enum.Parse(typeof(TSDeviceTypes), src.RefDeviceType, true)))
+                    .ForMember(dest => dest.RefDeviceType, opts => opts.MapFrom(src => ParseDeviceType(src.RefDeviceType)))
                     .ForMember(dest => dest.RefConnectionType, opts => opts.MapFrom(src => (TSTerminalConnectionTypes)src.RefConnectionType))
                     .ForMember(dest => dest.LastTSUpdate, opts => opts.MapFrom(src =>
                         (src.LastTSUpdate != null) && src.LastTSUpdate.HasValue ? src.LastTSUpdate.Value : new DateTime(2000, 1, 1, 0, 0, 0)));
