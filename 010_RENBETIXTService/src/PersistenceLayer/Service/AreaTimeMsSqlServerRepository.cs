@@ -48,6 +48,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                 catch (Exception exc)
                 {
                     TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"), $"EntranceId '{entranceId}' {exc}");
+                    throw;
                 }
             }
             return result.ToArray();
