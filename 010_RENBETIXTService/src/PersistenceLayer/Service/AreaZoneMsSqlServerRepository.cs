@@ -47,6 +47,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
 				catch (Exception ex)
 				{
 					TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"), string.Format("EntranceId '{0}' {1}", entranceId, ex));
+					throw;
 				}
 			}
 
@@ -79,6 +80,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
 				catch (Exception ex)
 				{
 					TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"), string.Format("AreaZoneId '{0}' {1}", areaZoneId, ex));
+					throw;
 				}
 			}
 
