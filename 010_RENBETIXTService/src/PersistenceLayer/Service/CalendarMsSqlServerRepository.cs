@@ -66,6 +66,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                 catch (Exception exc)
                 {
                     TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"), $"CalendarId '{calendarId}' {exc}");
+                    throw;
                 }
             }
             return result;
