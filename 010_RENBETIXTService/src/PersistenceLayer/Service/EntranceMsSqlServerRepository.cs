@@ -60,6 +60,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                 catch (Exception exc)
                 {
                     TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"), $"DeviceId '{terminalDeviceId}' {exc}", terminalDeviceId);
+                    throw;
                 }
             }
             return result.ToArray();
@@ -102,6 +103,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                 catch (Exception exc)
                 {
                     TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"), $"AreaZoneId '{areaZoneId}' {exc}");
+                    throw;
                 }
             }
             return result.ToArray();
