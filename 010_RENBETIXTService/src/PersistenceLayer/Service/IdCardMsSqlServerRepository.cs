@@ -43,6 +43,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                     TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer,
                         TSEnvironment.ResMgr.GetString("sException"),
                         string.Format("TerminalGroup '{0}' {1}", terminalGroup, e));
+                    throw;
                 }
             }
 
