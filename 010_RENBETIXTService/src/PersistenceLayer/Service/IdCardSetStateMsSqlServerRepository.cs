@@ -62,7 +62,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
 
                         int result = updateCommand.ExecuteNonQuery();
 
-                        if (result < 0)
+                        if (result <= 0)
                         {
                             TSEnvironment.DbLogger.LogEvent(TSLogCategories.Error | TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sError"), $"CardCode '{editEntry.RefIdCardCode}'", editEntry.RefDeviceId);
                             editEntry = null;
