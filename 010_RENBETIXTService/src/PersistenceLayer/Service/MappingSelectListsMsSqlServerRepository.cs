@@ -49,6 +49,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
 				catch (Exception ex)
 				{
 					TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"), String.Format("MappingSelectListsMsSqlServerRepository.GetAll {0}", ex));
+					throw;
 				}
 			}
 
