@@ -67,6 +67,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                     TSEnvironment.DbLogger.LogEvent(global::TService.TSLogCategories.Exception | global::TService.TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"),
                         string.Format("SelectListId '{0}' {1}",
                         selectListId, ex));
+                    throw;
                 }//gems:noTranslation
             }
             return dbselectlistData;
@@ -133,6 +134,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                     TSEnvironment.DbLogger.LogEvent(global::TService.TSLogCategories.Exception | global::TService.TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"),
                         string.Format("SelectListId '{0}' {1}",
                         selectListName, ex));
+                    throw;
                 }//gems:noTranslation
             }
             return dbselectlistData;
@@ -170,6 +172,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                     TSEnvironment.DbLogger.LogEvent(global::TService.TSLogCategories.Exception | global::TService.TSLogCategories.Persistencelayer, TSEnvironment.ResMgr.GetString("sException"),
                         string.Format("GetAllForTerminal DeviceId '{0}' {1}",
                         deviceId, ex));
+                    throw;
                 }//gems:noTranslation
             }
 
