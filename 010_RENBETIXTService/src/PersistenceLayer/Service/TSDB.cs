@@ -467,13 +467,18 @@ namespace RENBETIX.TService.PersistenceLayer.Service
             while (!this.connected && attempt < maxAttemps)
             {
                 attempt++;
-                SqlConnOpen();
-                if (this.connected)
+                bool opened;
+                lock (lockvar)
                 {
-                    connSuccess = true;
-                    SqlConnUnLock();
+                    SqlConnOpen();
+                    opened = this.connected;
+                    if (opened)
+                    {
+                        connSuccess = true;
+                        SqlConnUnLock();
+                    }
                 }
-                else
+                if (!opened)
                 {
                     sleepTime = attempt * attempt;
                     this.LogEvent(TSLogCategories.Error | TSLogCategories.SQL | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sOpenDatabaseConn"), "Datenbankverbindung nicht geöffnet. Keine Verbindung zur Tservice-Datenbank. " + attempt + ". Versuch von "+maxAttemps.ToString() +" Warte " + sleepTime + " Sekunden bis zum nächsten Versuch.", true);
@@ -580,13 +585,15 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                             cmd.CommandText = "DELETE TOP(1000) FROM TE WHERE TEGetTime < @TEDelDate " +
                                                 " AND (TEStorageState = " + ((int)TSTEStorage.SavedInDB).ToString() +
                                                 "   OR TEStorageState = " + ((int)TSTEStorage.Ignored).ToString() + "); ";
-                            affRows = this.ExecuteNonQuery(cmd, TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle " + tableName + " " + affRows.ToString() + " Sätze gelöscht.");
+                            affRows = this.ExecuteNonQuery(cmd, TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle " + tableName);
+                            LogEvent(TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase"), TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle " + tableName + " " + affRows.ToString() + " Sätze gelöscht.");
 
                             cmd = this.CreateSqlCommand();
                             cmd.CommandType = CommandType.Text;
                             cmd.CommandTimeout = TSEnvironment.SqlCommandTimeout * 2;
                             cmd.CommandText = "DELETE FROM TEExtended WHERE teventid NOT IN (SELECT teventid FROM te) ";
-                            affRows = this.ExecuteNonQuery(cmd, TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle TEExtended " + affRows.ToString() + " Sätze gelöscht.");
+                            affRows = this.ExecuteNonQuery(cmd, TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle TEExtended");
+                            LogEvent(TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase"), TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle TEExtended " + affRows.ToString() + " Sätze gelöscht.");
 
                             break;
                         case "LOG":
@@ -623,13 +630,15 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                             cmd.CommandType = CommandType.Text;
                             cmd.CommandTimeout = TSEnvironment.SqlCommandTimeout * 4;
                             cmd.CommandText = "DELETE logmethods WHERE lastLog < DATEADD(dd, -" + KeepDays + ", GETDATE()) ";
-                            affRows = this.ExecuteNonQuery(cmd, TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle LogMethods " + affRows.ToString() + " Sätze gelöscht.");
+                            affRows = this.ExecuteNonQuery(cmd, TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle LogMethods");
+                            LogEvent(TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase"), TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle LogMethods " + affRows.ToString() + " Sätze gelöscht.");
 
                             cmd = this.CreateSqlCommand();
                             cmd.CommandType = CommandType.Text;
                             cmd.CommandTimeout = TSEnvironment.SqlCommandTimeout * 4;
                             cmd.CommandText = "DELETE logmessages WHERE lastlog < DATEADD(dd, -" + KeepDays + ", GETDATE()) ";
-                            affRows = this.ExecuteNonQuery(cmd, TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle LogMessages " + affRows.ToString() + " Sätze gelöscht.");
+                            affRows = this.ExecuteNonQuery(cmd, TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle LogMessages");
+                            LogEvent(TSLogCategories.Message | TSLogCategories.System, TSEnvironment.ResMgr.GetString("sCleanUpDatabase"), TSEnvironment.ResMgr.GetString("sCleanUpDatabase") + " - In Tabelle LogMessages " + affRows.ToString() + " Sätze gelöscht.");
 
                             break;
                         default:
@@ -690,8 +699,14 @@ namespace RENBETIX.TService.PersistenceLayer.Service
             {
                 sql = "ALTER TABLE dbo.TE ADD ReaderNo int NULL; " +
                       "ALTER TABLE dbo.TE ADD DoorNo   int NULL; ";
-                ExecuteNonQuery(sql);
-                ExecuteNonQuery("Update dbo.MetaData SET DBVersion='" + version + "'");
+                if (ExecuteNonQuery(sql) > -1)
+                {
+                    ExecuteNonQuery("Update dbo.MetaData SET DBVersion='" + version + "'");
+                }
+                else
+                {
+                    errAtUpdate = true;
+                }
             }
             version = new Version("1.2.3011");
             if (curDBVersion.CompareTo(version) < 0)
@@ -705,8 +720,14 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                         "LastTSUpdate datetime NULL CONSTRAINT [DF_AreaTimes_LastTSUpdate] DEFAULT GETDATE(),  " +
                         "CONSTRAINT [PK_AreaTimes] PRIMARY KEY CLUSTERED ([AccessProfileID],[AreaZoneID]) ON [PRIMARY] " +
                         ") ON [PRIMARY];";
-                ExecuteNonQuery(sql);
-                ExecuteNonQuery("Update dbo.MetaData SET DBVersion='" + version + "'");
+                if (ExecuteNonQuery(sql) > -1)
+                {
+                    ExecuteNonQuery("Update dbo.MetaData SET DBVersion='" + version + "'");
+                }
+                else
+                {
+                    errAtUpdate = true;
+                }
             }
             version = new Version("1.2.3017");
             if (curDBVersion.CompareTo(version) < 0)
@@ -1656,7 +1677,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
         private void da_fillerror(Object obj, FillErrorEventArgs e)
         {
             string cmdSt = "";
-            if (obj.GetType().ToString().Equals("SqlDataAdapter"))
+            if (obj.GetType().Name.Equals("SqlDataAdapter"))
             {
                 SqlDataAdapter da = (SqlDataAdapter)obj;
                 cmdSt = ", SQL-Statement: " + da.SelectCommand.CommandText;
