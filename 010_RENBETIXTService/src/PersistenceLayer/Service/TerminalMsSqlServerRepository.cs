@@ -37,6 +37,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                 catch (Exception ex)
                 {
                     BusinessLayer.Service.TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, BusinessLayer.Service.TSEnvironment.ResMgr.GetString("sException"), String.Format("{0}", ex), deviceId);
+                    throw;
                 }
             }
             return rv;
@@ -72,6 +73,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                 catch (Exception ex)
                 {
                     BusinessLayer.Service.TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, BusinessLayer.Service.TSEnvironment.ResMgr.GetString("sException"), String.Format("{0}", ex));
+                    throw;
                 }
             }
             return rv.ToArray();
@@ -161,6 +163,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                 catch (Exception ex)
                 {
                     BusinessLayer.Service.TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer, BusinessLayer.Service.TSEnvironment.ResMgr.GetString("sException"), String.Format("{0}", ex), deviceId);
+                    throw;
                 }
             }
             return rv.ToArray();
