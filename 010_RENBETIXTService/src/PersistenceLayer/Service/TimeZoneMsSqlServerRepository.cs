@@ -52,6 +52,7 @@ namespace RENBETIX.TService.PersistenceLayer.Service
                     TSEnvironment.DbLogger.LogEvent(TSLogCategories.Exception | TSLogCategories.Persistencelayer,
                                                     TSEnvironment.ResMgr.GetString("sException"),
                                                     $"TimeZoneId '{timezoneId}' {ex}");
+                    throw;
                 }
             } // sqlConn
 
