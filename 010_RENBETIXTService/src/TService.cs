@@ -99,11 +99,11 @@ namespace RENBETIX.TService
       SchedulerTimer.Interval = 2000D;
       SchedulerTimer.Elapsed += new ElapsedEventHandler(SchedulerTimer_Elapsed);
 
-      WatchDogTimer.Enabled = true;
+      WatchDogTimer.Enabled = false;
       WatchDogTimer.Interval = 120000D; //120 Sekunden
       WatchDogTimer.Elapsed += new ElapsedEventHandler(WatchDogTimer_Tick);
 
-      GetOPModeTimer.Enabled = true;
+      GetOPModeTimer.Enabled = false;
       GetOPModeTimer.Interval = 30000D; //30 Sekunden
       GetOPModeTimer.Elapsed += new ElapsedEventHandler(GetOPModeTimer_Elapsed);
 
@@ -628,7 +628,7 @@ namespace RENBETIX.TService
         if (!TSEnvironment.stopTService)
         {
 
-          Thread.CurrentThread.Name = "Scheduler";
+          if (Thread.CurrentThread.Name == null) { Thread.CurrentThread.Name = "Scheduler"; }
           sysEnv.DB.LogEvent(TSLogCategories.Development | TSLogCategories.Jobs, TSEnvironment.ResMgr.GetString("sDebug"), "SchedulerTimer_Elapsed Beginn SignalTime=" + e.SignalTime.ToString() + "; ManagedID=" + Thread.CurrentThread.ManagedThreadId);
           int shouldBeZero = Interlocked.CompareExchange(ref syncPointScheduler, 1, 0);
           if (shouldBeZero == 0)
@@ -687,10 +687,11 @@ namespace RENBETIX.TService
     {
       if (!TSEnvironment.stopTService)
       {
+        int shouldBeZero = -1;
         try
         {
-          Thread.CurrentThread.Name = "Watchdog";
-          int shouldBeZero = Interlocked.CompareExchange(ref syncPointWatchdog, 1, 0);
+          if (Thread.CurrentThread.Name == null) { Thread.CurrentThread.Name = "Watchdog"; }
+          shouldBeZero = Interlocked.CompareExchange(ref syncPointWatchdog, 1, 0);
           this.WatchDogTimer.Stop();
           if (shouldBeZero == 0)
           {
@@ -786,13 +787,13 @@ namespace RENBETIX.TService
         }
         catch (Exception ex)
         {
-          syncPointWatchdog = 0;
+          if (shouldBeZero == 0) { syncPointWatchdog = 0; }
           this.WatchDogTimer.Start();
           sysEnv.DB.LogEvent(TSLogCategories.Exception | TSLogCategories.System | TSLogCategories.Jobs, TSEnvironment.ResMgr.GetString("sException"), "Watchdog - " + ex.ToString(), true);
         }
         finally
         {
-          syncPointWatchdog = 0;
+          if (shouldBeZero == 0) { syncPointWatchdog = 0; }
           this.WatchDogTimer.Start();
           sysEnv.DB.LogEvent(TSLogCategories.Development | TSLogCategories.Jobs, TSEnvironment.ResMgr.GetString("sDebug"), "WatchdogTimer_Tick Ausführung beendet.", true);
         }
@@ -805,7 +806,7 @@ namespace RENBETIX.TService
       {
         if (!TSEnvironment.stopTService)
         {
-          Thread.CurrentThread.Name = "GetOPMode";
+          if (Thread.CurrentThread.Name == null) { Thread.CurrentThread.Name = "GetOPMode"; }
           int shouldBeZero = Interlocked.CompareExchange(ref syncPointGetOPMode, 1, 0);
           if (shouldBeZero == 0)
           {
