@@ -59,7 +59,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
         public static int OpenKommNet(int ipPort, ref string ipAdress, ACXLogMode log)
         {
             System.Text.UTF8Encoding encodeUTF8 = new System.Text.UTF8Encoding();
-            byte[] encodedBytes = encodeUTF8.GetBytes(ipAdress);
+            byte[] encodedBytes = encodeUTF8.GetBytes(ipAdress + "\0");
 
             int _ret = -100;
 
@@ -167,7 +167,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
         public static int SetLogDirectory(string dirName)
         {
             System.Text.UTF8Encoding encodeUTF8 = new System.Text.UTF8Encoding();
-            byte[] encodedBytes = encodeUTF8.GetBytes(dirName);
+            byte[] encodedBytes = encodeUTF8.GetBytes(dirName + "\0");
  
             int _ret = -100;
 
