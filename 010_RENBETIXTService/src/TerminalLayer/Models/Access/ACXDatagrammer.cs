@@ -517,7 +517,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
                     fd = dtHoliday.Subtract(dtRefDate).Days;
                     sCMD = sCMD + " " + ((BitHolidays)(fd + (int)bhol)).ToString();
 
-                    if (strNum != 0 && (strNum % 62) == 0) //ein Block darf maximal 62 Feiertage aufnehmen
+                    if (((strNum + 1) % 62) == 0) //ein Block darf maximal 62 Feiertage aufnehmen
                     {
                         sCMD = sCMD + " " + 16383.ToString(); //Terminator 3FFF=16383
                         hl.Add(sCMD);
