@@ -544,10 +544,10 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
 				OutBuffer = "";
 				retval = SetDeviceSWChange();
 			}
-			// Here the holiday result is combined with the previous retval using a bitwise AND
-			// instead of replacing it.
+			// Here the holiday result replaces the previous retval, so a failed holiday transfer
+			// is reported as Error.
 			if ((action & (int) TSSetToDeviceActions.SendHolidays) != 0)
-				retval &= GenSendHolidays();
+				retval = GenSendHolidays();
 			if ((action & (int) TSSetToDeviceActions.DeleteIDCards) != 0)
 				retval = SetDeviceClearCards();
 			if ((action & (int) TSSetToDeviceActions.SynchronizeTime) != 0)
@@ -1949,21 +1949,24 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
 				systemzeit = systemzeit.AddYears(yearCount);			// die Anzahl der Jahre dazugezählt
 				ds = CreateDaylightTime(systemzeit.Year);
 				// The shift is the whole hours of Delta, e.g. a one-hour summer time sends "1".
-				outb = ds.Start.ToString("dd.M.yyyy") + " " +
+				outb = ds.Start.ToString("dd.MM.yyyy") + " " +
 				ds.End.ToString("dd.MM.yyyy") + " " +
 				ds.Delta.Hours.ToString();
 				retCode = sendOrder(ACXCmd.SCMD_SEND_SWUMSCHALTUNG, ref outb, maxAttempts);
 				retval = retSetToDeviceResult(retCode, outb);
-				// The error counter rises only when a reply arrives with a code other than
-				// RET_CODE_OK; the loop condition ends the run after any non-Ok year.
+				// The error counter rises when a reply arrives with a code other than
+				// RET_CODE_OK or when no valid reply arrives; the loop condition ends the run
+				// after any non-Ok year.
 				if (retval == TSSetToDeviceResult.Ok && (retCode == (int)ACXRetCode.RET_CODE_OK) == false)
 				{
 					errors++;
 					retval = TSSetToDeviceResult.Error;
 					inBuffer = "Falsches Antwortkommando erhalten";
 				}
-				else
+				else if (retval == TSSetToDeviceResult.Ok)
 					LogSentData(logTele + "Ende" + Environment.NewLine, TSTerminal.EnumSendLogFilenameType.Base);
+				else
+					errors++;
 			}
 			if (errors > 0)
 			{
