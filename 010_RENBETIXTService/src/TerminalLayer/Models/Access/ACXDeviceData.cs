@@ -302,6 +302,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
                 "          OR " +
                 "            ( SELECT 1 FROM Terminals WHERE DeviceID=" + DeviceID.ToString() + @" " +
                 "                 AND (POWER(CAST(2 AS BIGINT), CASE WHEN tgroup <= 63 THEN tgroup-1 ELSE -1 END) & CAST(IDCards.EnabledTGroups AS BIGINT)) <= 0 " +
+                "                 AND tgroup <> 0 AND IDCards.EnabledTGroups <> 0 " +
                 "          ) = 1 " +
                 "         OR IDCards.Accessprofile IS NULL" +
                 "        ) ";
@@ -340,7 +341,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
         {
             char[] delimiterChars = { ' '};
             string[] substr = idCardTele.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
-            if ((substr.Length >= 4) && (substr[0] == "Command:35")) return substr[2].Trim();
+            if ((substr.Length >= 4) && (substr[0] == "Command:35" || substr[0] == "Comand:35")) return substr[3].Trim();
             return "";
         }
         public override System.Collections.ArrayList BuildHardwareDefSubTasks(string jobPara, int priority)
