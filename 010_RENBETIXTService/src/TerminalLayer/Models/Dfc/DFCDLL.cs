@@ -127,7 +127,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
         public static DFCResult OpenKomm(int channelNum, int busNum, int type, string para, int comValue, int comTimeOut)
         {
             UTF8Encoding encoder = new UTF8Encoding();
-            byte[] buf = encoder.GetBytes(para);
+            byte[] buf = encoder.GetBytes(para + "\0");
 
             DFCResult retVal = DFCResult.Error;
             try
@@ -250,7 +250,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
                 retVal = (DFCResult)DFCGetVersionFirmware(channelNum, busNum, arrFirmware, error);
                 if (retVal == DFCResult.Ok)
                 {
-                    buffer = Encoding.GetEncoding(28591).GetString(arrFirmware);
+                    buffer = Encoding.GetEncoding(28591).GetString(arrFirmware).Replace("\0", "");
                 }
                 else
                 {
@@ -296,7 +296,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
                 retVal = (DFCResult)DFCGetInfo(channelNum, busNum, infoName, param, infoBuff, out infoLen, error);
                 if (retVal == DFCResult.Ok)
                 {
-                    buffer = Encoding.GetEncoding(28591).GetString(infoBuff);
+                    buffer = Encoding.GetEncoding(28591).GetString(infoBuff).Replace("\0", "");
                 }
                 else
                 {
@@ -336,14 +336,14 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
             DFCResult retVal = DFCResult.Error;
             byte[] arrVar = new byte[250];
             string strGlobVar = "ACCESS.MASTERID";
-            int lenght = strGlobVar.Length + 1;
+            int lenght = arrVar.Length;
             buffer = string.Empty;
             try
             {
                 retVal = (DFCResult)DFCGetGlobVar(channelNum, busNum, strGlobVar, 2, arrVar, lenght, error);
                 if (retVal == DFCResult.Ok)
                 {
-                    buffer = Encoding.GetEncoding(28591).GetString(arrVar);
+                    buffer = Encoding.GetEncoding(28591).GetString(arrVar).Replace("\0", "");
                 }
                 else
                 {
@@ -762,7 +762,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
                 retVal = (DFCResult)DFCEntrance2Identification(channelNum, busNum, tm, cardcode, pin, arr, out infoLen, error);
                 if (retVal == DFCResult.Ok)
                 {
-                    buffer = Encoding.GetEncoding(28591).GetString(arr);
+                    buffer = Encoding.GetEncoding(28591).GetString(arr).Replace("\0", "");
                 }
                 else
                 {
