@@ -407,7 +407,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
                 }
                 else
                 {
-                    strCard += strPin.PadRight(f.FieldLen, '\0');
+                    strCard += string.Empty.PadRight(f.FieldLen, '\0');
                 }
             }
 
