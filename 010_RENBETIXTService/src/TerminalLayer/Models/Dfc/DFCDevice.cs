@@ -1214,6 +1214,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
                         if (dfcResult == DFCResult.Ok)
                         {
                             retVal = TSGetTEResult.Ok;
+                            inBuffer = FirmwareCodeMajor.ToString() + "." + FirmwareCodeMinor.ToString();
                         }
                         else
                         {
@@ -1811,7 +1812,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
 
                     }
                 }
-                cls.Dispose();
+                if (cls != null) cls.Dispose();
                 if (listSent > 0)
                 {
                     retVal = LoadList();
@@ -1839,7 +1840,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
                 }
                 else
                 {
-                    retVal = TSSetToDeviceResult.Ok;
+                    retVal = (listError > 0) ? TSSetToDeviceResult.Error : TSSetToDeviceResult.Ok;
                 }
             }
             else
@@ -3241,6 +3242,15 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
             }
             finally
             {
+                if (!wasConnected)
+                {
+                    DisConnect();
+                    _SysEnv.DB.LogEvent(TSLogCategories.Debug | TSLogCategories.Device,
+                            TSEnvironment.ResMgr.GetString("sLoadListDesc"),
+                            "Verbindung schliessen, da sie von dieser Methode geöffnet wurde.",
+                            DeviceID, ProtocolType);
+                }
+
                 SetTerminalState(retVal);
                 SaveTerminalState();
             }
