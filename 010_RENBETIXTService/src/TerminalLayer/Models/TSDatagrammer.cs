@@ -163,16 +163,16 @@ namespace RENBETIX.TService.TerminalLayer.Models
 				}
 				else
 				{
-					if(!card.IsNull("CardCode"))
+					if(card.Table.Columns.Contains("CardCode") && !card.IsNull("CardCode"))
 					{
-						e.Data.Add((string)card["CardCode"], "Card");
+						e.Data[card["CardCode"].ToString()] = "Card";
 					}
 					else
 					{
 						e.Data.Add("card.CardCode==null", "Card");
 					}
 				}
-				throw e;
+				throw;
 			}
 
 			
