@@ -197,6 +197,7 @@ namespace RENBETIX.TService.TerminalLayer.Models
                          + "         OR "
                          + "           ( SELECT 1 FROM Terminals WHERE DeviceID=" + this.DeviceID.ToString()
                          + "                 AND (POWER(CAST(2 AS BIGINT), CASE WHEN tgroup <= 63 THEN tgroup-1 ELSE -1 END) & CAST(c.EnabledTGroups AS BIGINT)) <= 0 "
+                         + "                 AND tgroup <> 0 AND c.EnabledTGroups <> 0 "
                          + "          ) = 1 "
                          + "       ) ";
 
@@ -811,7 +812,7 @@ namespace RENBETIX.TService.TerminalLayer.Models
 
                         }
                         anzIdCardsToSend++;
-                        if ((idCardsCount == 2) | (anzIdCardsToSend == records.Length))
+                        if (((idCardsCount == 2) | (anzIdCardsToSend == records.Length)) && !teleRecord.Equals(""))
                         {
 
                             arrSub.Add(new TSSubSet(TSAppReqCmds.SetIDCardsToDevice, jobPara.Trim() + " IDCardData=" + teleRecord + "; IDCardFileDate=" + lwt.ToString() + ";", priority));
@@ -1202,7 +1203,7 @@ namespace RENBETIX.TService.TerminalLayer.Models
 					string fieldName = fieldNameKey.Trim();
 					string fieldNamePara = "@TEExtName" + extendedIndex.ToString();
 					string fieldValuePara = "@TEExtVal" + extendedIndex.ToString();
-					string fieldValue = ((string)te.TEExtended[fieldName]).Trim();
+					string fieldValue = ((string)te.TEExtended[fieldNameKey] ?? "").Trim();
 					if (!fieldValue.Equals(""))
 					{
 						updTECmd.Parameters.Add(fieldNamePara, SqlDbType.NVarChar).Value = fieldName;
