@@ -650,7 +650,7 @@ namespace RENBETIX.TService.TerminalLayer.Models
 
             Int64 startTicks = DateTime.Now.Ticks;
             // Deadline in ticks; the loop below stops at it unless forceGet is set.
-            Int64 killDeadLine = startTicks + 30000000L; // Minimum 30 Sekunden GetTE-Zeit; bei Bedarf länger
+            Int64 killDeadLine = startTicks + 300000000L; // Minimum 30 Sekunden GetTE-Zeit; bei Bedarf länger
 
             int telParseGood = 0;
             int telParseError = 0;
@@ -710,6 +710,8 @@ namespace RENBETIX.TService.TerminalLayer.Models
             // Always passed as null to ParseTE here.
             DataTable dtADB = null;
 
+            try
+            {
             // The error limit applies in both cases: the loop runs while totalErrors is at most 3,
             // so the fourth error ends it even with forceGet.
             while (((DateTime.Now.Ticks < killDeadLine) & (totalErrors <= 3)) ||
@@ -1001,12 +1003,15 @@ namespace RENBETIX.TService.TerminalLayer.Models
                 }
 
             }
-
+            }
+            finally
+            {
             // Writers stay open across the whole loop and are closed only here, so each file is
             // opened at most once per call.
             if (sw != null) sw.Close();
             if (fwb != null) fwb.Close();
             if (swTeExport != null) swTeExport.Close();
+            }
 
             // Deleting requires at least one stored event and no failed insert; one failed insert
             // leaves all events in the device to be read again.
@@ -2055,8 +2060,8 @@ namespace RENBETIX.TService.TerminalLayer.Models
                 // The update applies to the card's row only if its stored change is not newer than
                 // this event, so a late older booking does not overwrite newer state; the OR also
                 // matches rows whose stored change lies more than a year ahead of the server time.
-                cmdDb.CommandText += " WHERE CardCode=@CardCode AND isnull(LastPresenceChange, CONVERT(datetime,'01.01.2000',104))<= @TEventTime " +
-                                     " OR dateadd(yy, -1, LastPresenceChange) > getdate();";
+                cmdDb.CommandText += " WHERE CardCode=@CardCode AND (isnull(LastPresenceChange, CONVERT(datetime,'01.01.2000',104))<= @TEventTime " +
+                                     " OR dateadd(yy, -1, LastPresenceChange) > getdate());";
 
 
 
