@@ -124,7 +124,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
                                         }
                                         if(!string.IsNullOrEmpty(tempMinute))
                                         {
-                                            double tempMinuteDbl = Math.Abs(double.Parse(tempMinute));
+                                            double tempMinuteDbl = Math.Abs(double.Parse(split.Length < 2 ? tempMinute : tempMinute.PadRight(2, '0')));
                                             if(Math.Sign(sign)==-1)
                                             {
                                                 tempMin -= (int)Math.Round(tempMinuteDbl * 60 / 100, 0);
