@@ -240,6 +240,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
                 }
                 else
                 {
+                    connected = false;
                     // For a missing directory the error text is set before the creation time is
                     // read, so any exception raised by that read is appended to it in the catch
                     // block.
@@ -1647,7 +1648,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
 
             if (succ1)
             {
-                // Reading is tried up to three times with no pause between attempts; a failed
+                // Reading is tried up to three times with one polling interval between attempts; a failed
                 // attempt clears inArrBuffer so partial lines from it are not kept.
                 int maxTries = 3;
                 int tries = 1;
@@ -1683,6 +1684,10 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
                         {
                             stream.Close();
                         }
+                        if (tries < maxTries)
+                        {
+                            this.SleepMilliSeconds();
+                        }
                     }
                     finally
                     {
@@ -1705,13 +1710,14 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
         private bool WriteCommandFile(string cmdFile, TTSCmd cmd, long startzeit)
         {
             bool boolTmp = false;
+            FileStream stream = null;
 
             try
             {
                 // FileMode.CreateNew fails when the file already exists, which is why
                 // GenerateCheckFileName removes a leftover command file of the same name
                 // beforehand; the exception is logged here and false is returned.
-                FileStream stream = new FileStream(cmdFile, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+                stream = new FileStream(cmdFile, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
                 StreamWriter writer = new StreamWriter(stream, Encoding.GetEncoding(850));
                 // The first line is the command name followed by 0, and the lines of outArrBuffer
                 // follow, all in code page 850.
@@ -1736,6 +1742,17 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
             }
             catch (Exception exp)
             {
+                if (stream != null)
+                {
+                    try
+                    {
+                        stream.Close();
+                    }
+                    catch (IOException)
+                    {
+                    }
+                }
+
                 this.lastErrorMessage = "Fehler beim Schreiben der Kommandodatei " + cmdFile + ". " + exp.ToString();
 
                 this._SysEnv.DB.LogEvent(TSLogCategories.Exception | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sSend"),
