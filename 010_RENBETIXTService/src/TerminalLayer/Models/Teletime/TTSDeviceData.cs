@@ -167,7 +167,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
                 + "    AND ValidityNow = 1"
                 + "    AND ToSendNow = 1 ";
 
-            res *= sysEnv.DB.ExecuteNonQuery(sqlCmd, TSLogCategories.Debug | TSLogCategories.SQL | TSLogCategories.Jobs,
+            res = sysEnv.DB.ExecuteNonQuery(sqlCmd, TSLogCategories.Debug | TSLogCategories.SQL | TSLogCategories.Jobs,
                     "IDCards ohne PIN nicht senden");
 
             return res;
