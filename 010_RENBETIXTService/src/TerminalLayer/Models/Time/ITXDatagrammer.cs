@@ -871,7 +871,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
 
                 string ExtInpTO = " ";
                 // M1443; ITX Fw 4.1
-                if ((iOItxFWVersionMinor == 4 && iOItxFWVersionBuild >= 1) || (iOItxFWVersionMinor > 3) || (string.IsNullOrEmpty(firmwareVersion)))
+                if ((iOItxFWVersionMinor == 4 && iOItxFWVersionBuild >= 1) || (iOItxFWVersionMinor > 4) || (string.IsNullOrEmpty(firmwareVersion)))
                 {
                     if (!terminalRow.IsNull("ShowExternalInputTimeOut"))
                     {
@@ -1236,6 +1236,8 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
                         strMinuteFrom = strHour60From.Substring(i + 1);
                     }
 
+                    if (string.IsNullOrEmpty(strHour60To))
+                        strHour60To = "00:00:00";
                     i = strHour60To.IndexOf(':');
                     string strHourTo = strHour60To.Substring(0, i);
                     string strMinuteTo = "";
