@@ -1047,13 +1047,20 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
                 {
                     if (this.inBuffer.Trim(remChars).IndexOf("V.") == -1)
                     {
-                        // Takes the first 14 characters as device time, so a shorter reply or one
-                        // in another layout makes Substring or ParseExact throw out of this
-                        // method. TimeDifferenceSec is device time minus now: a terminal 30
-                        // seconds ahead yields 30, one behind yields a negative number.
-                        DateTime dateTimeGerätTime = DateTime.ParseExact(this.inBuffer.Substring(0, 14), datePattern, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal);
-                        TimeSpan timeDifference = dateTimeGerätTime.Subtract(DateTime.Now);
-                        tmpStrg = tmpStrg + "TimeDifferenceSec=" + timeDifference.TotalSeconds.ToString("#########0") + "; ";
+                        // Takes the first 14 characters as device time; a shorter reply or one
+                        // in another layout is reported as unknown. TimeDifferenceSec is device
+                        // time minus now: a terminal 30 seconds ahead yields 30, one behind
+                        // yields a negative number.
+                        DateTime dateTimeGerätTime;
+                        if (this.inBuffer.Length >= 14 && DateTime.TryParseExact(this.inBuffer.Substring(0, 14), datePattern, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal, out dateTimeGerätTime))
+                        {
+                            TimeSpan timeDifference = dateTimeGerätTime.Subtract(DateTime.Now);
+                            tmpStrg = tmpStrg + "TimeDifferenceSec=" + timeDifference.TotalSeconds.ToString("#########0") + "; ";
+                        }
+                        else
+                        {
+                            tmpStrg += "TimeDifferenceSec=unknown; ";
+                        }
                     }
                     else
                     {
