@@ -1254,6 +1254,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
 
             TSGetTEResult retVal = TSGetTEResult.Ok;
             bool ret = false;
+            bool importError = false;
             foreach (FileInfo fi in teFiles)
             {
                 // Aktuelle Zeit ermitteln und prüfen, ob Maximalzeit für Lesen der Terminalevents abgelaufen ist.
@@ -1283,6 +1284,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
                             if (retVal == TSGetTEResult.Error)
                             {
                                 ret = true;
+                                importError = true;
                                 _SysEnv.DB.LogEvent(TSLogCategories.Error | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sImportTE"),
                                                 "Fehler beim Speichern der Terminalereignisse aus Datei " + fi.FullName + " in der Datenbank.",
                                                 this.DeviceID, this.ProtocolType, retVal.ToString(), (DateTime.Now.Ticks - startzeit) / TSHelper.ticksOfMillisecond);
@@ -1306,6 +1308,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
                     catch (Exception exc)
                     {
                         ret = true;
+                        importError = true;
                         _SysEnv.DB.LogEvent(TSLogCategories.Exception | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sImportTE"),
                                                         "Lesen aus Datei= " + fi.FullName + " fehlgeschlagen. " + exc.ToString(), this.DeviceID, this.ProtocolType);
                         continue;
@@ -1327,6 +1330,10 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
             if (!ret)
             {
                 retVal = TSGetTEResult.Eof;
+            }
+            if (importError)
+            {
+                retVal = TSGetTEResult.Error;
             }
             return retVal;
         }
