@@ -43,6 +43,7 @@ namespace RENBETIX.TService.TerminalLayer.Services
             if (string.IsNullOrEmpty(serialNumber))
             {
                 _SysEnv.DB.LogEvent(TSLogCategories.Error | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sInitialize"), "Keine Seriennummer angegeben.");
+                return null;
             }
             else
             {
