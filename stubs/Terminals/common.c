@@ -16,7 +16,7 @@ int term_folder(char *dir, size_t n, const unsigned char *host, int port, char *
 {
     const char *root = getenv("TERMINALS_STATE_DIR");
     if (!root || !*root) root = "/tmp/terminals";
-    /* The host bytes come without a terminator, so only the loopback prefix is looked at. */
+    /* Only the loopback prefix of the zero-terminated host is looked at. */
     if (!host || (strncmp((const char *)host, "127.", 4) && strncmp((const char *)host, "localhost", 9))) {
         snprintf(err, errn, "only loopback terminals are reachable (127.0.0.1:<port>)");
         return -1;

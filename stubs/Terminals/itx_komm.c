@@ -30,7 +30,7 @@ EXPORT int _OpenKomm(const unsigned char *para, int typ, int log)
     (void)log;
     dir[0] = 0;
     if (typ != 4) return fail("only socket links (IPSocket) are served");
-    /* para is "port:host", without terminator */
+    /* para is "port:host", zero-terminated */
     while (*para >= '0' && *para <= '9') port = port * 10 + (*para++ - '0');
     if (*para++ != ':' || term_folder(dir, sizeof dir, para, port, lasterr, sizeof lasterr)) { dir[0] = 0; return -1; }
     lasterr[0] = 0;

@@ -47,7 +47,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
         public static int OpenKomm(string para, ITXPortType typ, ITXLogMode log)
         {
             UTF8Encoding utf = new UTF8Encoding();
-            byte[] bpara = utf.GetBytes(para);
+            byte[] bpara = utf.GetBytes(para + "\0");
             int iret = -100;
 
             try
@@ -168,7 +168,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
         public static int SetLogDirectory(string dirName)
         {
             UTF8Encoding utf = new UTF8Encoding();
-            byte[] bdir = utf.GetBytes(dirName);
+            byte[] bdir = utf.GetBytes(dirName + "\0");
             int iret = -100;
 
             try
