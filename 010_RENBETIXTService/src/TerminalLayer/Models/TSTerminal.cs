@@ -1986,7 +1986,7 @@ namespace RENBETIX.TService.TerminalLayer.Models
                 string fn = feldname.Trim();
                 string par = "@TEExtName" + extendedIndex.ToString();
                 string parval = "@TEExtValue" + extendedIndex.ToString();
-                string fv = ((string)teToSave.TEExtended[fn]).Trim();
+                string fv = ((string)teToSave.TEExtended[feldname] ?? "").Trim();
 
                 if (!fv.Equals(""))
                 {
