@@ -196,7 +196,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
             catch (Exception e)
             {
                 e.Data.Add("buf", buf);
-                throw e;
+                throw;
             }
         }
 

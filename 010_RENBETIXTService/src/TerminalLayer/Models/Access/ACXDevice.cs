@@ -1013,7 +1013,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Access
 					ex.ToString(),
 					DeviceID, protocolType, 
 					retval.ToString(), (DateTime.Now.Ticks - startZeit)/10000);
-				throw ex;
+				throw;
 			}
 
 			return retval;

@@ -349,7 +349,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
             catch (Exception e)
             {
                 e.Data.Add("buf", buf);
-                throw e;
+                throw;
             }
         }
 
@@ -581,7 +581,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
             }
             catch (Exception ex)
             {
-                throw ex;
+                throw;
             }
             return listTable;
         }
@@ -1462,7 +1462,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Dfc
             }
             catch (Exception e)
             {
-                throw e;
+                throw;
             }
 
             return listenObjektesHashtable;

@@ -201,7 +201,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Teletime
             catch(Exception e)
             {
                 e.Data.Add("buf", buf);
-                throw e;
+                throw;
             }
         }
 

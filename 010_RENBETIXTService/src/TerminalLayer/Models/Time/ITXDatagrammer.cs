@@ -187,7 +187,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
             catch (Exception ex)
             {
                 ex.Data.Add("buf", strTETelegram);
-                throw ex;
+                throw;
             }
         }
 

@@ -1285,7 +1285,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
             catch (Exception ex)
             {
                 _SysEnv.DB.LogEvent(TSLogCategories.Exception | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sTerminalReset"), "Result="+ Convert.ToString(returnCode, 16) + "; "  +ex.ToString(), DeviceID, ProtocolType, result.ToString(), (DateTime.Now.Ticks - startzeit) / 10000);
-                throw ex;
+                throw;
             }
             return result;
         }
@@ -1368,7 +1368,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
             catch (Exception ex)
             {
                 _SysEnv.DB.LogEvent(TSLogCategories.Exception | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sSetTerminalTime"),"Result=" + Convert.ToString(returnCode, 16) + "; " +ex.ToString(), DeviceID, ProtocolType, result.ToString(), (DateTime.Now.Ticks - startzeit) / 10000);
-                throw ex;
+                throw;
             }
             SetTerminalState(result);
 
@@ -2069,7 +2069,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
             {
                 result = TSSetToDeviceResult.Error;
                 _SysEnv.DB.LogEvent(TSLogCategories.Exception | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sSend"), logMess, DeviceID, ProtocolType, result.ToString(),(DateTime.Now.Ticks - startzeit) / 10000);
-                throw ex;
+                throw;
             }
             return result;
         }
@@ -2271,7 +2271,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
             catch (Exception ex)
             {
                 _SysEnv.DB.LogEvent(TSLogCategories.Exception | TSLogCategories.Device, TSEnvironment.ResMgr.GetString("sException"), string.Format("{0}; {1}; {2}", cmd, logMess, ex), DeviceID, ProtocolType, returnCode.ToString(), (DateTime.Now.Ticks - startzeit) / 10000);
-                throw ex;
+                throw;
             }
             finally
             {

@@ -67,7 +67,7 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
             catch (Exception ex)
             {
                 ex.Data.Add("buf", buf);
-                throw ex;
+                throw;
             }
         }
     }
