@@ -84,6 +84,9 @@ namespace Terminals.Tests
                     Sql("INSERT INTO StructureFields (StructureID, FieldPos, FieldType, FieldName, FieldLen) VALUES (@s, @p, 1, @n, 5)", ("@s", s + 2), ("@p", f), ("@n", fields[f]));
             }
             Sql("INSERT INTO AreaTimes (AccessProfileID, AreaZoneID, TimeZoneID) VALUES (1, 1, 1)");
+            // the ITX come key's default time zone, its times stored without colon (Monday 8:00-16:30)
+            Sql("INSERT INTO TimeZoneIntervals (TimeIntervalID, TimeZoneID, TimeFrom, TimeTo, DayList) VALUES (2, 2, '0800', '1630', 2)");
+            Sql("UPDATE Terminals SET ComeKeyDefaultTimeZone = 2 WHERE DeviceID = 1");
             Sql("INSERT INTO IDCards (CardCode, EnabledTGroups, PIN, AccessProfile) VALUES ('00A1B2', 1, '1234', 1)");
             Sql("INSERT INTO SelectLists (SelectListID, ListType, Name) VALUES (1, 0, 'FGSelectList')");
             Sql("INSERT INTO SelectListEntries (SelectListEntryID, EntryKey, EntryText, OrderKey) VALUES (1, '05', 'Arzt', 1)");
@@ -180,6 +183,7 @@ namespace Terminals.Tests
             Assert.Equal(101, State(job));
             Assert.Equal(0, DeviceHosts.Sql("SELECT SubTasksFailed FROM CurrentJobs WHERE CurrentJobID=@j", ("@j", job)));
             if (file != null) Assert.Contains(sent, Terminal(id, file));
+            if (id == ITX) Assert.Contains("0000000008001630", Terminal(id, file));  // the come key's time profile: Sunday none, Monday 8:00-16:30
             if (id == DFC)  // the DFC terminal's reader list (itself and its RS485 reader) and its entrance's action, from the Structures rows
             {
                 string log = string.Concat(Directory.GetFiles(Path.Combine(DeviceHosts.State, "log"), "TService.log*").Select(f =>

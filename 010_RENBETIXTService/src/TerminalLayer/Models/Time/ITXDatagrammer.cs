@@ -1223,6 +1223,8 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
 
                 if (!string.IsNullOrEmpty(strHour60From))
                 {
+                    if (strHour60From.IndexOf(':') < 0 && strHour60From.Length > 2)
+                        strHour60From = strHour60From.Insert(2, ":");
                     int i = strHour60From.IndexOf(':');
                     string strHourFrom = strHour60From.Substring(0, i);
                     string strMinuteFrom = "";
@@ -1238,6 +1240,8 @@ namespace RENBETIX.TService.TerminalLayer.Models.Time
 
                     if (string.IsNullOrEmpty(strHour60To))
                         strHour60To = "00:00:00";
+                    if (strHour60To.IndexOf(':') < 0 && strHour60To.Length > 2)
+                        strHour60To = strHour60To.Insert(2, ":");
                     i = strHour60To.IndexOf(':');
                     string strHourTo = strHour60To.Substring(0, i);
                     string strMinuteTo = "";
