@@ -23,7 +23,7 @@ namespace RENBETIX.TService.TerminalLayer.Models
         protected override TSDeviceData CreateDeviceData(TSLogger logger, TSEnvironment sysEnv, int deviceID,
             RENBETIX.TService.TerminalLayer.Interface.ITerminalAdapter terminalAdapter, TSTerminalProtocols terminalProtocol)
         {
-            return new RENBETIXMobileAppDeviceData(logger, sysEnv, deviceID, terminalAdapter);
+            return new RENBETIXWebAppDeviceData(logger, sysEnv, deviceID, terminalAdapter);
         }
 
         public override TSSetToDeviceResult GetOpModeFromDevice()
