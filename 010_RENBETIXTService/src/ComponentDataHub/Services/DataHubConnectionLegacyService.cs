@@ -450,6 +450,7 @@ namespace RENBETIX.TService.ComponentDataHub.Services
                 catch (Exception ex)
                 {
                     TSEnvironment.DbLogger.LogEvent(TSLogCategories.Error | TSLogCategories.Businesslayer, _LogMessage, $"{nameof(CreateBuchungModelsFromTerminalEvent)} CardCode '{teModel.CardCode}': {ex}");
+                    throw;
                 }
             }
             return buchungModels.ToArray();
