@@ -120,6 +120,7 @@ namespace RENBETIX.TService.ComponentDataHub.Services
                         var mandantToken = dhGroup.Key;
                         try
                         {
+                            var maxPresenceChange = DateTimeOffset.Now;
                             var presenceStateDataHubEntry = _PresenceStateRepository.GetByMandantToken(mandantToken);
                             if (presenceStateDataHubEntry is null)
                             {
@@ -133,7 +134,6 @@ namespace RENBETIX.TService.ComponentDataHub.Services
                                 );
                                 continue;// dann mit dem nächsten Dataub-Eintrag weitermachen
                             }
-                            var maxPresenceChange = DateTimeOffset.Now;
                             foreach (var dataHubConnection in dhGroup)
                             {
                                 var dataHubServiceUrl = _DataHubService.SendEventsToDataHub(cancellationToken, dataHubSendEventsDataModels, typeof(BuchungModel), dataHubConnection, tokenTService);
@@ -223,6 +223,7 @@ namespace RENBETIX.TService.ComponentDataHub.Services
                 catch (Exception ex)
                 {
                     TSEnvironment.DbLogger.LogEvent(global::TService.TSLogCategories.Error | global::TService.TSLogCategories.Businesslayer, _LogMessage, $"{nameof(CreateBuchungModelsFromPresence)} {nameof(presenceEntry.CardCode)} '{presenceEntry.CardCode}': {ex}");
+                    throw;
                 }
             }
             return buchungModel.ToArray();
